@@ -1,0 +1,6 @@
+namespace DalneVel.ViewModels.SettingViewModels;
+
+public partial class SettingViewModel
+{
+    
+}
