@@ -1,7 +1,5 @@
 using CommunityToolkit.Maui;
-using CommunityToolkit.Maui.Alerts;
 using CommunityToolkit.Maui.Core;
-using DalneVel.Library.Logger;
 using DalneVel.Library.Service;
 using DalneVel.Library.Service.Credential;
 using DalneVel.Library.Service.Device;

@@ -9,6 +9,7 @@ using DalneVel.ViewModels.EventRecordViewModel;
 using DalneVel.Platforms.Windows;
 using DalneVel.ViewModels.SettingViewModels;
 using Colors = QuestPDF.Helpers.Colors;
+using IContainer = QuestPDF.Infrastructure.IContainer;
 
 namespace DalneVel.Helper
 {

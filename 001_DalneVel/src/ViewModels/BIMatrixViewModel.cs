@@ -8,6 +8,7 @@ using Serilog;
 using System.Linq;
 using System.Collections.Generic;
 using DalneVel.Library.Models.Matrix;
+using DalneVel.Library.Json.JModel;
 using DalneVel.Library.Context;
 using DalneVel.Library.Service.DeviceInfo;
 using DalneVel.Helper;

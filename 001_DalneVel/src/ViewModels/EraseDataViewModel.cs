@@ -10,7 +10,6 @@ using DalneVel.Library.Exceptions;
 using DalneVel.Library.Models.Setting;
 using DalneVel.Library.Service.Device;
 using DalneVel.Library.Service.DeviceInfo;
-using DalneVel.Library.Utils;
 using DalneVel.Messages;
 using Serilog;
 

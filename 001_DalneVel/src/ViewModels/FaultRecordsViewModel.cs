@@ -1,6 +1,5 @@
 using System.Collections.ObjectModel;
 using System.IO.Ports;
-using CommunityToolkit.Maui.Layouts;
 using DalneVel.Library.Context;
 using DalneVel.Library.Exceptions;
 using DalneVel.Library.Models.Event;

@@ -1,11 +1,7 @@
 using System.Runtime.CompilerServices;
-using CommunityToolkit.Maui.Extensions;
-using DalneVel.Library.Model.Setting;
 using DalneVel.ViewModels;
 using Microsoft.Maui.Controls;
-using DalneVel.Library.Utility;
 using Microsoft.Maui.Graphics.Platform;
-using DalneVel.Library.Interface;
 using DalneVel.ViewModels.SettingViewModels.PopUp;
 
 namespace DalneVel.Views

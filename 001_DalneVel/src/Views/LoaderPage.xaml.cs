@@ -3,11 +3,9 @@ using DalneVel.Library.Exceptions;
 using DalneVel.Library.Helper;
 using DalneVel.Library.Models;
 using DalneVel.Library.Service.Device;
-using DalneVel.Library.Service.Resolver;
 using DalneVel.Platforms.Windows;
 using DalneVel.ViewModels;
 using DalneVel.Views.CommonNavigation;
-using DalneVel.Views.Popup;
 using CommunityToolkit.Maui.Core.Extensions;
 using CommunityToolkit.Maui.Views;
 using System.Text.RegularExpressions;
@@ -167,7 +165,7 @@ public partial class LoaderPage : ContentPage
                 // the same "Invalid XML" popup because rootModel stays null.
                 try
                 {
-                    rootModel = XmlHelper.DeserializeXmlFile<DeviceRootModel>(sourcePath, ref errorMessage);
+                    rootModel = XmlHelper.DeserializeXmlFile<DeviceRootModel>(sourcePath, out errorMessage);
                 }
                 catch (Exception ex)
                 {

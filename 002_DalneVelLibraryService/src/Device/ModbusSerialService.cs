@@ -272,9 +272,10 @@ namespace DalneVel.Library.Service.Device
             byte[] commandBytes,
             int? expectedResponseLength = null,
             bool appendCRC = true,
-            int maxRetries = 3)
+            int retries = 3,
+            bool shouldThrowIfNoResponse = false)
         {
-            for (int attempt = 1; attempt <= maxRetries; attempt++)
+            for (int attempt = 1; attempt <= retries; attempt++)
             {
                 Log.Information($"Attempt {attempt} to send command");
 
@@ -306,6 +307,8 @@ namespace DalneVel.Library.Service.Device
             }
 
             // If we exhaust maxRetries without success, return null
+            if (shouldThrowIfNoResponse)
+                throw new System.IO.IOException("No response from device.");
             return null;
         }
 

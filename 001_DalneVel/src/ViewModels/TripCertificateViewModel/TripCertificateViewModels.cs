@@ -1,7 +1,6 @@
 using CommunityToolkit.Maui.Core.Extensions;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using DalneVel.Enum;
 using DalneVel.Helper;
 using DalneVel.Library.Context;
 using DalneVel.Library.Models;

@@ -46,7 +46,7 @@ public partial class CalibrationCertificateView : ContentView
         {
             SelectionMode = SelectionMode.None,
             VerticalOptions = LayoutOptions.FillAndExpand,
-            ItemTemplate = new DataTemplate(LoadTripGroupTemplate)
+            ItemTemplate = new DataTemplate(LoadCalibrationSectionTemplate)
         };
         tripGroups.SetBinding(ItemsView.ItemsSourceProperty, "TripGroups");
 

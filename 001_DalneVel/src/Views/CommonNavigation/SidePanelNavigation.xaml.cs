@@ -1,5 +1,4 @@
 using CommunityToolkit.Maui.Core.Extensions;
-using DalneVel.ExtensionsMethods.CategoriesExtensions;
 using DalneVel.Helper;
 using DalneVel.Library.Context;
 using DalneVel.Library.Enum;
@@ -10,7 +9,6 @@ using DalneVel.Library.Service.DeviceInfo;
 using DalneVel.Library.Service.FileServices;
 using DalneVel.Library.Service.Update;
 using DalneVel.Platforms.Windows;
-using DalneVel.Services.Xml;
 using DalneVel.ViewModels;
 using DalneVel.ViewModels.LoginViewModels;
 using DalneVel.ViewModels.NavigationViewModels;
@@ -490,7 +488,7 @@ public partial class SidePanelNavigation : ContentPage
                         return;
                     }
                     var progress = DisplayProgressPercentage(viewModel);
-                    var result = await Task.Run(() => viewModel.SelectedNode.SaveValuesToDeviceAsync(progress));
+                    var result = await Task.Run(() => viewModel.SelectedNode.SaveSettingsToDeviceAsync(progress));
                     if (result.Success)
                     {
                         await ShowSuccessPopupWithOverlayAsync("Settings have been successfully saved to the device.", "Success");

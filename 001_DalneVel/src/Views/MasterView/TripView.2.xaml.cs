@@ -1,6 +1,4 @@
 using DalneVel.Library.Enum;
-using DalneVel.ViewModels.MainView;
-using DalneVel.ViewModels.MasterView;
 using DalneVel.ViewModels.SettingViewModels;
 using DalneVel.ViewModels.SettingViewModels.PopUp;
 using Microsoft.Maui.Controls;

@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using System.Timers;
 using System.Windows.Input;
 using CommunityToolkit.Mvvm.Input;
-using DalneVel.Utilities;
 using DalneVel.ViewModels.Base;
 using DalneVel.Views.CommonNavigation;
 

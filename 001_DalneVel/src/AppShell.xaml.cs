@@ -1,0 +1,9 @@
+namespace DalneVel;
+
+public partial class AppShell : Shell
+{
+    public AppShell()
+    {
+        InitializeComponent();
+    }
+}

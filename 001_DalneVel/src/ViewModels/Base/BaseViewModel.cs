@@ -1,0 +1,7 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace DalneVel.ViewModels.Base;
+
+public class BaseViewModel : ObservableObject
+{
+}

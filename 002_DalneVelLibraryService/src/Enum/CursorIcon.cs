@@ -1,0 +1,8 @@
+namespace DalneVel.Library.Enum;
+
+public enum CursorIcon
+{
+    Arrow,
+    Hand,
+    Pointer
+}

@@ -1,0 +1,16 @@
+using System.Globalization;
+
+namespace DalneVel.Library.Helper.MasterConverter;
+
+public class InverseBoolConverter : IValueConverter
+{
+    public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+    {
+        return !(value is bool b && b);
+    }
+
+    public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+    {
+        return !(value is bool b && b);
+    }
+}

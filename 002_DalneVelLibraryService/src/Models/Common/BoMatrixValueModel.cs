@@ -1,0 +1,18 @@
+using System.Xml.Serialization;
+
+namespace DalneVel.Library.Models.Common;
+
+/// <summary>
+/// One BO matrix row in a settings file: the register and its bit mask (bit i = BO i+1).
+/// </summary>
+public class BoMatrixValueModel
+{
+    [XmlAttribute]
+    public int Address { get; set; }
+
+    [XmlAttribute]
+    public string ParameterName { get; set; }
+
+    [XmlAttribute]
+    public int Value { get; set; }
+}

@@ -1,0 +1,10 @@
+namespace DalneVel.Library.Models.Common;
+
+public class PaginationModel
+{
+    public int PageNumber { get; set; }
+
+    public bool IsEnabled { get; set; }
+
+    public bool IsCurrent { get; set; }
+}

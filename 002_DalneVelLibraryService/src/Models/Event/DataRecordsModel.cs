@@ -1,0 +1,9 @@
+using System.Xml.Serialization;
+
+namespace DalneVel.Library.Models.Event;
+
+public class DataRecordsModel
+{
+    [XmlElement("RecordNode")]
+    public List<RecordNodeModel> RecordsNodes { get; set; } = new();
+}

@@ -1,0 +1,9 @@
+using System.Xml.Serialization;
+
+namespace DalneVel.Library.Models.Setting;
+
+public class ResetCounterContainerModel
+{
+    [XmlElement("Item")]
+    public List<ResetCounterModel> Items { get; set; } = new();
+}
