@@ -58,7 +58,7 @@ public partial class LoaderPage : ContentPage
                 string receivedData = ModbusSerialService.BytesToAscii(modelBytes);
                 CompanyName = receivedData.Substring(0, 3);
 
-                if (CompanyName != "GALDATRA")
+                if (!"GALDATRA".StartsWith(CompanyName))
                 {
                     // Page and window changes must run on the UI thread. The new main window is
                     // opened before the loader window is closed, so at least one window stays

@@ -36,6 +36,8 @@ namespace WindowsAppSdk.Host
 
             var window = application.CreateWindow(state == null ? new ActivationState(context) : new ActivationState(context, state));
             platformWindow.MauiWindow = window;
+            // Listed before its handler is set: a page's Loaded handler may close every other window.
+            _open.Add(platformWindow);
             platformWindow.SetWindowHandler(window, context);
             platformWindow.Activated += (_, e) => OnActivated(platformWindow, e.WindowActivationState != Microsoft.UI.Xaml.WindowActivationState.Deactivated);
             platformWindow.Closed += (_, _) => OnClosed(platformWindow, scope);
@@ -54,7 +56,6 @@ namespace WindowsAppSdk.Host
                 mauiWindow.ModalPopped += (_, _) => TextScreen.Current.Changed();
             }
 
-            _open.Add(platformWindow);
             window.Created();
             platformWindow.Activate();
         }
