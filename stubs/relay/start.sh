@@ -29,7 +29,7 @@ SOCAT=(socat PTY,link="$TTY",raw,echo=0 EXEC:"$TTY.run")
 if [ -z "$BACKGROUND" ]; then
     exec "${SOCAT[@]}"
 fi
-"${SOCAT[@]}" 2>"$TTY.log" &
+"${SOCAT[@]}" >/dev/null 2>"$TTY.log" &
 echo $! > "$PIDFILE"
 for _ in $(seq 50); do [ -e "$TTY" ] && break; sleep 0.1; done
 echo "$TTY"
