@@ -12,6 +12,14 @@ public partial class FaultRecordsView : ContentView
 		BindingContext = _viewModel = viewModel;
 	}
 
+	/// <summary>Writes the chosen record number to the relay, then reads that record.</summary>
+	async void OnReadRecordClicked(object sender, EventArgs e)
+	{
+		if (_viewModel.SelectedRecordNumber > 0)
+			await _viewModel.WriteSelectedRecordNumberCommand.ExecuteAsync(_viewModel.SelectedRecordNumber.Value);
+		await _viewModel.ShowSelectedRecordCommand.ExecuteAsync(null);
+	}
+
 	void OnRecordNumberSelected(object sender, SelectionChangedEventArgs e)
 	{
 		if (e.CurrentSelection.FirstOrDefault() is int number)

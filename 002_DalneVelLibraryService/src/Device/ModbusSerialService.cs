@@ -25,7 +25,10 @@ namespace DalneVel.Library.Service.Device
         {
             if (!_serialPort.IsOpen)
             {
-                _serialPort.Open();
+                // A port that is gone fails with an IOException on Windows; off Windows it comes
+                // wrapped in UnauthorizedAccessException, so it is unwrapped to match.
+                try { _serialPort.Open(); }
+                catch (UnauthorizedAccessException ex) when (ex.InnerException is System.IO.IOException io) { throw io; }
             }
         }
 

@@ -1,0 +1,54 @@
+using DalneVel.Library.Context;
+using DalneVel.Tests.Support;
+using Xunit;
+
+namespace DalneVel.Tests.Erase;
+
+/// <summary>
+/// Erase Records opened from the Device Home side panel: each item's button writes its reset value
+/// to its register on the relay and shows the outcome beside the item.
+/// </summary>
+[Collection("App")]
+public class EraseTests(AppFixture app)
+{
+    [Theory]
+    [InlineData("Erase Event Records", 2048, "Erase Completed")]
+    [InlineData("Reset Trip Counter", 2050, "Reset Completed")]
+    public void Item_WritesItsRegisterOnTheRelay_AndShowsCompleted(string button, int register, string status)
+    {
+        using var relay = Relay.Start();
+        RecordsHome.Open(relay.Path);
+        AppFixture.Screen.Tap("Erase Records");
+
+        AppFixture.Screen.Tap(button);
+        AppFixture.WaitForLine(status);
+
+        Assert.Equal(1, RecordsHome.ReadRegister(relay.Path, register));
+    }
+
+    [Fact]
+    public void RelayNotAnswering_ShowsResetFailed()
+    {
+        using var relay = Relay.Silent();
+        RecordsHome.Open(relay.Path);
+        AppFixture.Screen.Tap("Erase Records");
+
+        AppFixture.Screen.Tap("Reset Trip Counter");
+        AppFixture.WaitForLine("Reset Failed");
+    }
+
+    [Fact]
+    public void NoDevice_ShowsDeviceNotConnected_AndWritesNothing()
+    {
+        using var relay = Relay.Start();
+        RecordsHome.Open(relay.Path, deviceAvailable: false);
+        AppFixture.Screen.Tap("Erase Records");
+
+        AppFixture.Screen.Tap("Reset Trip Counter");
+        AppFixture.WaitForLine("Device not connected.");
+        AppFixture.Screen.Tap("OK");
+
+        Assert.DoesNotContain(AppFixture.Screen.Render(), l => l.EndsWith("Completed") || l.EndsWith("Failed"));
+        Assert.Equal(0, RecordsHome.ReadRegister(relay.Path, 2050));
+    }
+}
