@@ -258,6 +258,8 @@ namespace WindowsAppSdk.Host
                 // controls (a popup's "tap outside") shows only when it has a name.
                 var label = element is Label tapLabel ? LabelText(tapLabel)
                     : !string.IsNullOrEmpty(name) ? name
+                    // a toolkit Expander's header (a tap toggles its section) shows by its label text
+                    : element.Parent?.Parent?.GetType().Name == "Expander" ? Texts(element).FirstOrDefault()
                     : (element as Image)?.Source is FileImageSource file ? file.File : null;
                 if (element is Label || !HasControls(element))
                 {
@@ -343,6 +345,18 @@ namespace WindowsAppSdk.Host
                         views[item] = built = (itemTemplate, view);
                     }
                     Walk(built.View, itemLines, false);
+                    // unnamed check boxes and entries of an item are named by the item's first text:
+                    // a check box with its column ("I> Trip 2"), an entry without spaces ("MeasuredTripTime")
+                    var row = itemLines.FirstOrDefault(l => l.Element is Label)?.Label;
+                    var column = 0;
+                    for (var i = 0; i < itemLines.Count; i++)
+                        if (string.IsNullOrEmpty(itemLines[i].Name) && row != null && itemLines[i].Element is CheckBox or InputView)
+                        {
+                            var text = itemLines[i].Text;
+                            var itemName = itemLines[i].Element is CheckBox ? $"{row} {++column}" : row.Replace(" ", "");
+                            text = itemLines[i].Element is CheckBox ? text + itemName : $"[{itemName}]{text.Substring(2)}";
+                            itemLines[i] = itemLines[i] with { Text = text, Name = itemName };
+                        }
                 }
                 var mark = isSelected(item) ? "> " : "- ";
                 for (var i = 0; i < itemLines.Count; i++)
@@ -472,8 +486,11 @@ namespace WindowsAppSdk.Host
             var input = (InputView)line.Element;
             if (!input.IsEnabled || input.IsReadOnly)
                 throw new InvalidOperationException($"\"{name}\" is read-only.");
+            ((Microsoft.Maui.IView)input).IsFocused = true;
             input.Text = text;
             (input as Entry)?.SendCompleted();
+            // the user then leaves the field
+            ((Microsoft.Maui.IView)input).IsFocused = false;
         }
 
         void SelectCore(string name, string itemText)
