@@ -260,8 +260,7 @@ namespace DalneVel.ViewModels.TripCertificateViewModel
                             int index = Array.IndexOf(options, param.Value);
                             value = (ushort)(index >= 0 ? index : 0);
                         }
-
-                        if (!ushort.TryParse(param.Value, out value))
+                        else if (!ushort.TryParse(param.Value, out value))
                         {
                             if (double.TryParse(param.Value, out double parsed))
                             {
