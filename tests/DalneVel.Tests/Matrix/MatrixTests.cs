@@ -74,7 +74,7 @@ public class MatrixTests(AppFixture app)
         using var home = new MatrixTripHome(relay.Path);
         relay.Dispose();
 
-        MatrixTripHome.TapThrough($"Failed to retrieve {matrix} Matrix. Please check your connection and try again.",
-            $"{matrix} Matrix", "Retrieve", "Retrieve from Device");
+        MatrixTripHome.TapThrough("Device not connected.", $"{matrix} Matrix", "Retrieve", "Retrieve from Device");
+        MatrixTripHome.TapThrough($"Failed to retrieve {matrix} Matrix. Please check your connection and try again.");
     }
 }
