@@ -17,20 +17,20 @@ public class EraseTests(AppFixture app)
     public void Item_WritesItsRegisterOnTheRelay_AndShowsCompleted(string button, int register, string status)
     {
         using var relay = Relay.Start();
-        RecordsHome.Open(relay.Path);
+        using var home = new DeviceHome(relay.Path);
         AppFixture.Screen.Tap("Erase Records");
 
         AppFixture.Screen.Tap(button);
         AppFixture.WaitForLine(status);
 
-        Assert.Equal(1, RecordsHome.ReadRegister(relay.Path, register));
+        Assert.Equal(1, relay.Read(register));
     }
 
     [Fact]
     public void RelayNotAnswering_ShowsResetFailed()
     {
         using var relay = Relay.Silent();
-        RecordsHome.Open(relay.Path);
+        using var home = new DeviceHome(relay.Path);
         AppFixture.Screen.Tap("Erase Records");
 
         AppFixture.Screen.Tap("Reset Trip Counter");
@@ -41,7 +41,7 @@ public class EraseTests(AppFixture app)
     public void NoDevice_ShowsDeviceNotConnected_AndWritesNothing()
     {
         using var relay = Relay.Start();
-        RecordsHome.Open(relay.Path, deviceAvailable: false);
+        using var home = new DeviceHome(null);
         AppFixture.Screen.Tap("Erase Records");
 
         AppFixture.Screen.Tap("Reset Trip Counter");
@@ -49,6 +49,6 @@ public class EraseTests(AppFixture app)
         AppFixture.Screen.Tap("OK");
 
         Assert.DoesNotContain(AppFixture.Screen.Render(), l => l.EndsWith("Completed") || l.EndsWith("Failed"));
-        Assert.Equal(0, RecordsHome.ReadRegister(relay.Path, 2050));
+        Assert.Equal(0, relay.Read(2050));
     }
 }

@@ -20,9 +20,9 @@ public class MatrixTests(AppFixture app)
     public void Retrieve_SetsCellsFromRegisterBits(string matrix, params string[] cells)
     {
         using var relay = Relay.Start();
-        using var home = new MatrixTripHome(relay.Path);
+        using var home = new DeviceHome(relay.Path);
 
-        var lines = MatrixTripHome.TapThrough($"{matrix} Matrix has been successfully retrieved from the device.",
+        var lines = DeviceHome.TapThrough($"{matrix} Matrix has been successfully retrieved from the device.",
             $"{matrix} Matrix", "Retrieve", "Retrieve from Device");
 
         foreach (var cell in cells)
@@ -35,12 +35,12 @@ public class MatrixTests(AppFixture app)
     public void Save_WritesTheToggledWord_ThatARetrieveReturns(string matrix, string cell, int address, int word)
     {
         using var relay = Relay.Start();
-        using var home = new MatrixTripHome(relay.Path);
-        MatrixTripHome.TapThrough("successfully retrieved", $"{matrix} Matrix", "Retrieve", "Retrieve from Device");
+        using var home = new DeviceHome(relay.Path);
+        DeviceHome.TapThrough("successfully retrieved", $"{matrix} Matrix", "Retrieve", "Retrieve from Device");
 
         AppFixture.Screen.Tap(cell);
-        MatrixTripHome.TapThrough($"{matrix} Matrix has been successfully saved to the device.", "Save", "Save to Device");
-        Assert.Equal(word, MatrixTripHome.ReadRegister(relay.Path, address));
+        DeviceHome.TapThrough($"{matrix} Matrix has been successfully saved to the device.", "Save", "Save to Device");
+        Assert.Equal(word, relay.Read(address));
 
         // Reset clears every cell; a retrieve brings the saved one back.
         AppFixture.OnUi(() =>
@@ -50,7 +50,7 @@ public class MatrixTests(AppFixture app)
             return matrix;
         });
         Assert.Contains("  [ ] " + cell, AppFixture.Screen.Render());
-        var lines = MatrixTripHome.TapThrough("successfully retrieved", "Retrieve", "Retrieve from Device");
+        var lines = DeviceHome.TapThrough("successfully retrieved", "Retrieve", "Retrieve from Device");
         Assert.Contains("  [x] " + cell, lines);
     }
 
@@ -60,9 +60,9 @@ public class MatrixTests(AppFixture app)
     public void Save_WithNothingChanged_SaysSo(string matrix)
     {
         using var relay = Relay.Start();
-        using var home = new MatrixTripHome(relay.Path);
+        using var home = new DeviceHome(relay.Path);
 
-        MatrixTripHome.TapThrough($"No {matrix} matrix values have been modified to save.", $"{matrix} Matrix", "Save", "Save to Device");
+        DeviceHome.TapThrough($"No {matrix} matrix values have been modified to save.", $"{matrix} Matrix", "Save", "Save to Device");
     }
 
     [Theory]
@@ -71,10 +71,10 @@ public class MatrixTests(AppFixture app)
     public void Retrieve_RelayStopped_Fails(string matrix)
     {
         var relay = Relay.Start();
-        using var home = new MatrixTripHome(relay.Path);
+        using var home = new DeviceHome(relay.Path);
         relay.Dispose();
 
-        MatrixTripHome.TapThrough("Device not connected.", $"{matrix} Matrix", "Retrieve", "Retrieve from Device");
-        MatrixTripHome.TapThrough($"Failed to retrieve {matrix} Matrix. Please check your connection and try again.");
+        DeviceHome.TapThrough("Device not connected.", $"{matrix} Matrix", "Retrieve", "Retrieve from Device");
+        DeviceHome.TapThrough($"Failed to retrieve {matrix} Matrix. Please check your connection and try again.");
     }
 }

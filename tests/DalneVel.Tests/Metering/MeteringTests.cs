@@ -23,7 +23,7 @@ public class MeteringTests(AppFixture app)
     public void Metering_ShowsScaledValuesAndUnits_AndReadsAgainOnReopening()
     {
         using var relay = Relay.Start();
-        RecordsHome.Open(relay.Path);
+        using var home = new DeviceHome(relay.Path);
 
         AppFixture.Screen.Tap("Metering");
 
@@ -31,7 +31,7 @@ public class MeteringTests(AppFixture app)
         Assert.Equal(new[] { "12345", "kWh" }, Card("Active Energy"));  // 4 bytes, words 0 and 12345
         Assert.Equal(new[] { "Closed" }, Card("Breaker Status"));       // ShowList "Open#Closed"
 
-        RecordsHome.WriteRegister(relay.Path, 1024, 310);
+        relay.Write(1024, 310);
         AppFixture.Screen.Tap("Metering");
         Assert.Equal(new[] { "3.1", "A" }, Card("R-Phase Current"));
     }
@@ -40,7 +40,7 @@ public class MeteringTests(AppFixture app)
     public void Metering_NoAnswer_LeavesValuesBlankAndGoesDisconnected()
     {
         using var relay = Relay.Silent();
-        RecordsHome.Open(relay.Path);
+        using var home = new DeviceHome(relay.Path);
 
         AppFixture.Screen.Tap("Metering");
 

@@ -44,7 +44,7 @@ public class RecordsTests(AppFixture app)
         string firstRow, string secondRow, string header)
     {
         using var relay = Relay.Start();
-        RecordsHome.Open(relay.Path);
+        using var home = new DeviceHome(relay.Path);
         AppFixture.Screen.Tap(page);
 
         Read(first);
@@ -53,7 +53,7 @@ public class RecordsTests(AppFixture app)
         Assert.Equal(new[] { firstRow, secondRow }, Rows());
         Assert.True(SelectedDeviceContext.IsDeviceAvailable);
         if (counterRegister > 0)    // faults write the chosen number before reading the record
-            Assert.Equal(second, RecordsHome.ReadRegister(relay.Path, counterRegister));
+            Assert.Equal(second, relay.Read(counterRegister));
 
         var csv = Path.Combine(Directory.CreateTempSubdirectory("records-csv-").FullName, "records");
         AppFixture.Screen.AnswerFileDialog(csv);
@@ -80,7 +80,7 @@ public class RecordsTests(AppFixture app)
     {
         var gone = Relay.Start();
         gone.Dispose();
-        RecordsHome.Open(gone.Path);
+        using var home = new DeviceHome(gone.Path);
         AppFixture.Screen.Tap(page);
 
         AppFixture.Screen.Tap("Read Record");

@@ -27,16 +27,16 @@ public class SettingsTests(AppFixture app)
     public void Retrieve_DecodesScaledLookupExitAndOutOfRangeValues()
     {
         using var relay = Relay.Start();
-        using var home = new SettingsHome(relay.Path);
-        var node = home.Open("Protection", "Over Current");
+        using var home = new DeviceHome(relay.Path);
+        var node = Open(home, "Protection", "Over Current");
         Assert.Equal("1", Value(node, "I> Pickup"));
         Assert.Contains("Showing 4 of 4 entries", Screen.Render());
 
         // I> Pickup 5 is below MinValue 10, curve 2 is a CurveTable label, I>> Pickup 4000 is
         // MaxValue with IsExit, the 4-byte limit is 0x0001_86A0.
         foreach (var (address, raw) in new[] { (256, 5), (257, 2), (258, 25), (259, 4000), (260, 1), (261, 0x86A0) })
-            WriteRegister(relay.Path, address, raw);
-        SettingsHome.TapThrough("Settings have been successfully retrieved from the device.", "Retrieve", "Retrieve from Device");
+            relay.Write(address, raw);
+        DeviceHome.TapThrough("Settings have been successfully retrieved from the device.", "Retrieve", "Retrieve from Device");
 
         Assert.Equal("", Value(node, "I> Pickup"));
         Assert.Equal("Extremely Inverse", Value(node, "I> Curve"));
@@ -44,18 +44,18 @@ public class SettingsTests(AppFixture app)
         Assert.Equal("Off", Value(node, "I>> Pickup"));
         Assert.Equal("100000", Value(node, "Breaker Operations Limit"));
 
-        WriteRegister(relay.Path, 273, 0);
-        Assert.Equal("Disabled", Value(home.Open("Protection", "Earth Fault"), "E> Function"));
+        relay.Write(273, 0);
+        Assert.Equal("Disabled", Value(Open(home, "Protection", "Earth Fault"), "E> Function"));
     }
 
     [Fact]
     public void Save_WritesOnlyTheChangedValue_ThatTheRelayKeeps()
     {
         using var relay = Relay.Start();
-        using var home = new SettingsHome(relay.Path);
-        var node = home.Open("Protection", "Over Current");
+        using var home = new DeviceHome(relay.Path);
+        var node = Open(home, "Protection", "Over Current");
         // Changed on the relay behind the app's back: an unchanged parameter must not overwrite it.
-        WriteRegister(relay.Path, 258, 20);
+        relay.Write(258, 20);
 
         Screen.Tap("I> Curve");
         AppFixture.WaitForLine("SELECT SETTING VALUE TO SET IN IED");
@@ -70,40 +70,40 @@ public class SettingsTests(AppFixture app)
         Assert.Equal("Very Inverse", Value(node, "I> Curve"));
         Assert.Equal("1.5", Value(node, "I> Pickup"));
 
-        SettingsHome.TapThrough("Settings have been successfully saved to the device.", "Save", "Save to Device");
-        Assert.Equal(150, ReadRegister(relay.Path, 256));
-        Assert.Equal(1, ReadRegister(relay.Path, 257));
-        Assert.Equal(20, ReadRegister(relay.Path, 258));
+        DeviceHome.TapThrough("Settings have been successfully saved to the device.", "Save", "Save to Device");
+        Assert.Equal(150, relay.Read(256));
+        Assert.Equal(1, relay.Read(257));
+        Assert.Equal(20, relay.Read(258));
 
-        var again = home.Open("Protection", "Over Current");
+        var again = Open(home, "Protection", "Over Current");
         Assert.Equal("1.5", Value(again, "I> Pickup"));
         Assert.Equal("0.2", Value(again, "I> Time Multiplier"));
-        SettingsHome.TapThrough("No parameter values have been modified to save.", "Save", "Save to Device");
+        DeviceHome.TapThrough("No parameter values have been modified to save.", "Save", "Save to Device");
     }
 
     [Fact]
     public void SaveToFile_ThenRetrieveFromDisk_LoadsTheSameValuesToTheRelay()
     {
         using var relay = Relay.Start();
-        using var home = new SettingsHome(relay.Path);
-        var node = home.Open("Protection", "Over Current");
+        using var home = new DeviceHome(relay.Path);
+        var node = Open(home, "Protection", "Over Current");
         AppFixture.OnUi(() => Param(node, "I> Pickup").SelectedValue = "2.5");
         var saved = AppFixture.OnUi(() => Values(node));
         var path = Path.Combine(Directory.CreateTempSubdirectory("dalnevel-settings-").FullName, "settings.xml");
 
         Screen.AnswerFileDialog(path);
-        SettingsHome.TapThrough("Settings have been successfully saved to file.", "Save", "Save to File");
-        SettingsHome.TapThrough("successfully retrieved", "Retrieve", "Retrieve from Device");
+        DeviceHome.TapThrough("Settings have been successfully saved to file.", "Save", "Save to File");
+        DeviceHome.TapThrough("successfully retrieved", "Retrieve", "Retrieve from Device");
         Assert.Equal("1", Value(node, "I> Pickup"));
 
         Screen.AnswerFileDialog(path);
         Screen.Tap("Retrieve");
         Screen.Tap("Retrieve from Disk");
         AppFixture.WaitForLine("Import the settings from \"settings.xml\"");
-        SettingsHome.TapThrough("File Load Success !!", "OK");
+        DeviceHome.TapThrough("File Load Success !!", "OK");
 
         Assert.Equal(saved, AppFixture.OnUi(() => Values(node)));
-        Assert.Equal(250, ReadRegister(relay.Path, 256));
+        Assert.Equal(250, relay.Read(256));
     }
 
     [Theory]
@@ -112,20 +112,20 @@ public class SettingsTests(AppFixture app)
     public void RetrieveFromDisk_InvalidOrEmptyFile_Fails(string content)
     {
         using var relay = Relay.Start();
-        using var home = new SettingsHome(relay.Path);
-        home.Open("Protection", "Over Current");
+        using var home = new DeviceHome(relay.Path);
+        Open(home, "Protection", "Over Current");
         var path = Path.GetTempFileName();
         File.WriteAllText(path, content);
 
         Screen.AnswerFileDialog(path);
-        SettingsHome.TapThrough("Failed to load settings. The file is invalid or empty.", "Retrieve", "Retrieve from Disk");
+        DeviceHome.TapThrough("Failed to load settings. The file is invalid or empty.", "Retrieve", "Retrieve from Disk");
     }
 
     [Fact]
     public void LoadFromDisk_Offline_SaysDeviceNotConnected()
     {
-        using var home = new SettingsHome(null);
-        home.Open("Protection", "Over Current");
+        using var home = new DeviceHome(null);
+        Open(home, "Protection", "Over Current");
         var path = Path.GetTempFileName();
         File.WriteAllText(path, "<SettingsFile><ParamValueList><Param Address=\"256\" Value=\"1.5\" /></ParamValueList></SettingsFile>");
 
@@ -133,15 +133,15 @@ public class SettingsTests(AppFixture app)
         Screen.Tap("Retrieve");
         Screen.Tap("Retrieve from Disk");
         AppFixture.WaitForLine("Import the settings from");
-        SettingsHome.TapThrough("Device not connected.", "OK");
+        DeviceHome.TapThrough("Device not connected.", "OK");
     }
 
     [Fact]
     public void Retrieve_RelayStopped_Fails()
     {
         var relay = Relay.Start();
-        using var home = new SettingsHome(relay.Path);
-        home.Open("Protection", "Over Current");
+        using var home = new DeviceHome(relay.Path);
+        Open(home, "Protection", "Over Current");
         relay.Dispose();
 
         // A port that is gone (IOException) first says the device is not connected.
@@ -150,7 +150,7 @@ public class SettingsTests(AppFixture app)
         var lines = AppFixture.WaitFor(() => Screen.Render() is var l && l.Any(t => t.StartsWith("Device not connected.") || t.StartsWith("Failed to retrieve")) ? l : null);
         if (lines.Any(t => t.StartsWith("Device not connected.")))
             Screen.Tap("OK");
-        SettingsHome.TapThrough("Failed to retrieve settings. Please check your connection and try again.");
+        DeviceHome.TapThrough("Failed to retrieve settings. Please check your connection and try again.");
     }
 
     [Fact]
@@ -174,71 +174,15 @@ public class SettingsTests(AppFixture app)
     static string Values(SettingNodeViewModel node) =>
         string.Join("|", node.GroupedParameters.SelectMany(g => g.Parameters).Select(p => p.SelectedValue));
 
-    static void WriteRegister(string port, int address, int value)
+    /// <summary>Chooses a node in Device Home's side panel as a user does and returns it.</summary>
+    static SettingNodeViewModel Open(DeviceHome home, string category, string node)
     {
-        using var modbus = new ModbusSerialService(port);
-        modbus.Open();
-        modbus.SendCommandWithRetries([0x64, 0x06, (byte)(address >> 8), (byte)address, (byte)(value >> 8), (byte)value], 8);
-    }
-
-    static int ReadRegister(string port, int address)
-    {
-        using var modbus = new ModbusSerialService(port);
-        modbus.Open();
-        var reply = modbus.SendCommandWithRetries([0x64, 0x03, (byte)(address >> 8), (byte)address, 0, 1]);
-        return (reply[3] << 8) | reply[4];
-    }
-
-    /// <summary>Device Home for the sample model, opened as LoaderPage opens it; offline without a port.</summary>
-    sealed class SettingsHome : IDisposable
-    {
-        readonly Window _window;
-        readonly SidePanelNavigation _page;
-
-        public SettingsHome(string port)
-        {
-            SelectedDeviceContext.SelectedPort = port ?? string.Empty;
-            SelectedDeviceContext.IsDeviceAvailable = port != null;
-            SelectedDeviceContext.SelectedDeviceDbName = SelectedDeviceContext.SelectedDeveiceModelName = "DVR-9000-SAMPLE";
-            SelectedDeviceContext.ResetData = true;
-            (_window, _page) = AppFixture.OnUi(() =>
-            {
-                var page = new SidePanelNavigation((DeviceDetailModel)null);
-                var window = new Window(new NavigationPage(page)) { Title = "Device Home" };
-                MauiApp.Current.OpenWindow(window);
-                return (window, page);
-            });
-            AppFixture.WaitFor(() => WindowManager.Current.Top == _window);
-            AppFixture.WaitForLine("(Calibration Certificate)");
-        }
-
-        /// <summary>Chooses a node in the side panel as a user does and returns it.</summary>
-        public SettingNodeViewModel Open(string category, string node)
-        {
-            var vm = (SidePanelNavigationViewModel)AppFixture.OnUi(() => _page.BindingContext);
-            if (!AppFixture.OnUi(() => vm.IsSettingsExpanded))
-                Screen.Tap("Settings");
-            if (!AppFixture.OnUi(() => vm.SettingCategories.Single(c => c.CategoryName == category).IsExpanded))
-                Screen.Tap(category);
-            Screen.Tap(node);
-            return AppFixture.WaitFor(() => vm.SelectedNode?.NodeName == node ? vm.SelectedNode : null);
-        }
-
-        /// <summary>Taps each target in turn, waits for a popup with the text and closes it (OK).</summary>
-        public static void TapThrough(string text, params string[] targets)
-        {
-            foreach (var target in targets)
-                Screen.Tap(target);
-            AppFixture.WaitForLine(text);
-            Screen.Tap("OK");
-            AppFixture.WaitFor(() => !Screen.Render().Any(l => l.Contains(text)));
-        }
-
-        public void Dispose() => AppFixture.OnUi(() =>
-        {
-            if (MauiApp.Current.Windows.Count > 1)
-                MauiApp.Current.CloseWindow(_window);
-            return _window;
-        });
+        var vm = (SidePanelNavigationViewModel)AppFixture.OnUi(() => home.Page.BindingContext);
+        if (!AppFixture.OnUi(() => vm.IsSettingsExpanded))
+            Screen.Tap("Settings");
+        if (!AppFixture.OnUi(() => vm.SettingCategories.Single(c => c.CategoryName == category).IsExpanded))
+            Screen.Tap(category);
+        Screen.Tap(node);
+        return AppFixture.WaitFor(() => vm.SelectedNode?.NodeName == node ? vm.SelectedNode : null);
     }
 }

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using DalneVel.Library.Service.Device;
 
 namespace DalneVel.Tests.Support;
 
@@ -42,6 +43,23 @@ public sealed class Relay : IDisposable
             Thread.Sleep(50);
         Thread.Sleep(300);
         return new Relay(tty, socat);
+    }
+
+    /// <summary>Reads one holding register (function 0x03) from the relay.</summary>
+    public int Read(int address)
+    {
+        using var modbus = new ModbusSerialService(Path);
+        modbus.Open();
+        var reply = modbus.SendCommandWithRetries([0x64, 0x03, (byte)(address >> 8), (byte)address, 0, 1]);
+        return (reply[3] << 8) | reply[4];
+    }
+
+    /// <summary>Writes one register (function 0x06) on the relay.</summary>
+    public void Write(int address, int value)
+    {
+        using var modbus = new ModbusSerialService(Path);
+        modbus.Open();
+        modbus.SendCommandWithRetries([0x64, 0x06, (byte)(address >> 8), (byte)address, (byte)(value >> 8), (byte)value], 8);
     }
 
     /// <summary>Stops the relay; the pty goes with it, as when the cable is pulled.</summary>

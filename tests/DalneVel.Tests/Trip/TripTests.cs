@@ -39,7 +39,7 @@ public class TripTests(AppFixture app)
     public void SetValues_WritesTheGroupToTheRelay(string view, string heading, int address, string measured, string result)
     {
         using var relay = Relay.Start();
-        using var home = new MatrixTripHome(relay.Path);
+        using var home = new DeviceHome(relay.Path);
         AppFixture.Screen.Tap(view);
         AppFixture.Screen.Tap(heading);
         AppFixture.OnUi(() => Groups(view)[0].Settings[0].Value = "321");
@@ -49,8 +49,8 @@ public class TripTests(AppFixture app)
         Assert.Contains("    [MeasuredTripTime] " + measured, lines);
         Assert.Equal(result, lines[lines.ToList().IndexOf("  - Result") + 1].Trim());
 
-        MatrixTripHome.TapThrough($"Values for '{heading}' saved to device.", "Set Values");
-        Assert.Equal(321, MatrixTripHome.ReadRegister(relay.Path, address));
+        DeviceHome.TapThrough($"Values for '{heading}' saved to device.", "Set Values");
+        Assert.Equal(321, relay.Read(address));
 
         AppFixture.Screen.Tap("Clear");
         Assert.Contains("    [MeasuredTripTime] ", AppFixture.Screen.Render());
@@ -63,12 +63,12 @@ public class TripTests(AppFixture app)
     public void SetValues_RelayStopped_Fails(string view, string heading)
     {
         var relay = Relay.Start();
-        using var home = new MatrixTripHome(relay.Path);
+        using var home = new DeviceHome(relay.Path);
         relay.Dispose();
         AppFixture.Screen.Tap(view);
         AppFixture.Screen.Tap(heading);
 
-        MatrixTripHome.TapThrough($"Failed to save values for '{heading}'. Please check your connection and try again.", "Set Values");
+        DeviceHome.TapThrough($"Failed to save values for '{heading}'. Please check your connection and try again.", "Set Values");
     }
 
     /// <summary>Actual 2.00 s (raw 200 / 100), limits 5 % and 0.05 s: either within its limit passes.</summary>

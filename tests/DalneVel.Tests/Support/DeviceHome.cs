@@ -1,33 +1,37 @@
 using DalneVel.Library.Context;
 using DalneVel.Library.Models.Device;
-using DalneVel.Library.Service.Device;
 using DalneVel.Views.CommonNavigation;
 using Microsoft.Maui.Controls;
+using WindowsAppSdk.Host;
 using MauiApp = Microsoft.Maui.Controls.Application;
 
 namespace DalneVel.Tests.Support;
 
 /// <summary>
-/// For the matrix and trip tests: Device Home for the sample model connected on a port, opened as
-/// LoaderPage opens it (a "Device Home" window around SidePanelNavigation), and a register read back.
+/// Device Home for the sample model, opened as LoaderPage opens it after a connect (a "Device Home"
+/// window around SidePanelNavigation), or offline with no port; closed again at the end of a test.
 /// </summary>
-public sealed class MatrixTripHome : IDisposable
+public sealed class DeviceHome : IDisposable
 {
     readonly Window _window;
 
-    public MatrixTripHome(string port)
+    public SidePanelNavigation Page { get; }
+
+    public DeviceHome(string port)
     {
-        SelectedDeviceContext.SelectedPort = port;
-        SelectedDeviceContext.IsDeviceAvailable = true;
+        SelectedDeviceContext.SelectedPort = port ?? string.Empty;
+        SelectedDeviceContext.IsDeviceAvailable = port != null;
         SelectedDeviceContext.SelectedDeviceDbName = SelectedDeviceContext.SelectedDeveiceModelName = "DVR-9000-SAMPLE";
         SelectedDeviceContext.ResetData = true;
-        _window = AppFixture.OnUi(() =>
+        (_window, Page) = AppFixture.OnUi(() =>
         {
-            var window = new Window(new NavigationPage(new SidePanelNavigation((DeviceDetailModel)null))) { Title = "Device Home" };
+            var page = new SidePanelNavigation((DeviceDetailModel)null);
+            var window = new Window(new NavigationPage(page)) { Title = "Device Home" };
             MauiApp.Current.OpenWindow(window);
-            return window;
+            SelectedDeviceContext.CurrentMainWindow = window;
+            return (window, page);
         });
-        AppFixture.WaitFor(() => WindowsAppSdk.Host.WindowManager.Current.Top == _window);
+        AppFixture.WaitFor(() => WindowManager.Current.Top == _window);
         AppFixture.WaitForLine("(Calibration Certificate)");
     }
 
@@ -39,15 +43,6 @@ public sealed class MatrixTripHome : IDisposable
         AppFixture.WaitForLine(text);
         AppFixture.Screen.Tap("OK");
         return AppFixture.WaitFor(() => AppFixture.Screen.Render() is var lines && !lines.Any(l => l.Contains(text)) ? lines : null);
-    }
-
-    /// <summary>One holding register read from the relay with function 0x03.</summary>
-    public static int ReadRegister(string port, int address)
-    {
-        using var modbus = new ModbusSerialService(port);
-        modbus.Open();
-        var reply = modbus.SendCommandWithRetries([0x64, 0x03, (byte)(address >> 8), (byte)address, 0, 1]);
-        return (reply[3] << 8) | reply[4];
     }
 
     public void Dispose() => AppFixture.OnUi(() =>
