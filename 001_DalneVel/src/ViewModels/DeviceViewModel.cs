@@ -159,6 +159,8 @@ namespace DalneVel.ViewModels
                 // exists, so the old windows stay open until the new one is realized.
                 homeWindow.HandlerChanged += (s, e) =>
                 {
+                    if (homeWindow.Handler == null)
+                        return;
                     WindowHelper.ConfigureWindowByType(homeWindow, isResizable: true);
                     // ToList snapshots the window list first, because closing windows while
                     // enumerating the live collection would change it mid-loop.

@@ -34,10 +34,10 @@ namespace WindowsAppSdk.Host
             foreach (var service in context.Services.GetServices<IMauiInitializeScopedService>())
                 service.Initialize(context.Services);
 
+            // Listed before the app creates its window: a page's Appearing or Loaded handler may close every other window.
+            _open.Add(platformWindow);
             var window = application.CreateWindow(state == null ? new ActivationState(context) : new ActivationState(context, state));
             platformWindow.MauiWindow = window;
-            // Listed before its handler is set: a page's Loaded handler may close every other window.
-            _open.Add(platformWindow);
             platformWindow.SetWindowHandler(window, context);
             platformWindow.Activated += (_, e) => OnActivated(platformWindow, e.WindowActivationState != Microsoft.UI.Xaml.WindowActivationState.Deactivated);
             platformWindow.Closed += (_, _) => OnClosed(platformWindow, scope);

@@ -104,7 +104,7 @@ public partial class SidePanelNavigationViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Reads which features the selected model has. When the model changed or ResetData is set,
+    /// Reads which features the selected model has and the device and site Home shows. When the model changed or ResetData is set,
     /// the settings tree and the feature view models are rebuilt and the home view is shown.
     /// </summary>
     public void LoadDeviceFeatures()
@@ -125,6 +125,12 @@ public partial class SidePanelNavigationViewModel : ObservableObject
         IsTripAvailable = HasGroups(_deviceModelDetail.GetTripRecord());
         IsCalibrationAvailable = HasGroups(_deviceModelDetail.GetCalibrationRecord());
 
+        var detailViewModel = MauiProgram.ServiceProvider.GetRequiredService<DeviceDetailViewModel>();
+        detailViewModel.Device = !string.IsNullOrWhiteSpace(SelectedDeviceContext.SelectedPort) && _connectedDevice?.ModelName == SelectedDeviceContext.SelectedDeveiceModelName
+            ? _connectedDevice
+            : _deviceService.GetDeviceDetail(dbName + ".xml");
+        detailViewModel.SiteName = SelectedDeviceContext.SiteName;
+
         if (_loadedDbName == dbName && !SelectedDeviceContext.ResetData)
             return;
 
@@ -139,12 +145,6 @@ public partial class SidePanelNavigationViewModel : ObservableObject
         SettingsArrowImage = ArrowDown;
 
         ResetFeatureViewModels();
-
-        var detailViewModel = MauiProgram.ServiceProvider.GetRequiredService<DeviceDetailViewModel>();
-        detailViewModel.Device = !string.IsNullOrWhiteSpace(SelectedDeviceContext.SelectedPort) && _connectedDevice?.ModelName == SelectedDeviceContext.SelectedDeveiceModelName
-            ? _connectedDevice
-            : _deviceService.GetDeviceDetail(dbName + ".xml");
-        detailViewModel.SiteName = SelectedDeviceContext.SiteName;
 
         LoadHome();
     }
