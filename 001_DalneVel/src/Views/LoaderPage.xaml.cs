@@ -190,6 +190,8 @@ public partial class LoaderPage : ContentPage
                 // handler returns.
                 homeWindow.HandlerChanged += (_, __) =>
                 {
+                    if (homeWindow.Handler == null)
+                        return;
                     WindowHelper.ConfigureWindowByType(
                         homeWindow,
                         appWindowType: null,
