@@ -39,6 +39,8 @@ namespace WindowsAppSdk.Host
             var window = application.CreateWindow(state == null ? new ActivationState(context) : new ActivationState(context, state));
             platformWindow.MauiWindow = window;
             platformWindow.SetWindowHandler(window, context);
+            // A desktop-sized frame, so adaptive triggers pick the layout a Windows window shows.
+            window.FrameChanged(new Rect(0, 0, 1366, 768));
             platformWindow.Activated += (_, e) => OnActivated(platformWindow, e.WindowActivationState != Microsoft.UI.Xaml.WindowActivationState.Deactivated);
             platformWindow.Closed += (_, _) => OnClosed(platformWindow, scope);
             if (window is MauiWindow mauiWindow)
