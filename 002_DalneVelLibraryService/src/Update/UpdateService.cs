@@ -328,7 +328,8 @@ public class UpdateService
             {
                 FileName = installerPath,
                 UseShellExecute = true,
-                Verb = "runas", // ensure elevation for installing per-machine
+                // ensure elevation for installing per-machine; other systems' shells take only "open"
+                Verb = OperatingSystem.IsWindows() ? "runas" : "open",
                 Arguments = showWizard ? string.Empty : "/VERYSILENT /NORESTART"
             };
 

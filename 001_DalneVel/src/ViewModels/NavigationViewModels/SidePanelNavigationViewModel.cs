@@ -372,5 +372,50 @@ public partial class SidePanelNavigationViewModel : ObservableObject
         return true;
     }
 
+    /// <summary>
+    /// UPDATE: the model files that are newer on the server or missing here go into Resources/Pdb,
+    /// the images beside the program; a newer installer is downloaded and run as the program exits.
+    /// The server lists no model files when it cannot be reached.
+    /// </summary>
+    [RelayCommand]
+    private async Task UpdateAsync()
+    {
+        var remoteXmlFiles = await _updateService.GetXmlFilesFromBlobStorage();
+        if (remoteXmlFiles.Count == 0)
+        {
+            await ShowErrorPopupAsync("Unable to reach the update server. Please check your connection and try again.");
+            return;
+        }
+
+        try
+        {
+            var pdbFolder = Path.Combine(AppContext.BaseDirectory, "Resources", "Pdb");
+            foreach (var remoteXmlFile in remoteXmlFiles)
+            {
+                var localXmlFile = Path.Combine(pdbFolder, Path.GetFileName(remoteXmlFile));
+                if (await _updateService.IsXmlFileUpdatedAsync(localXmlFile, remoteXmlFile))
+                    await _updateService.DownloadXmlFileAsync(remoteXmlFile, localXmlFile);
+            }
+
+            foreach (var remoteImageFile in await _updateService.GetImageFilesFromBlobStorage())
+                await _updateService.DownloadImageFileAsync(remoteImageFile);
+
+            var installer = await _updateService.GetLatestInstallerFromBlobAsync("DalneVel_Setup");
+            if (installer != null && installer.Value.version > _updateService.GetLocalInstalledVersion())
+            {
+                var installerPath = await _updateService.DownloadInstallerAsync(installer.Value.remoteFileName);
+                if (installerPath != null)
+                    _updateService.RunInstallerAndExit(installerPath);
+            }
+
+            await DevicePopupHelper.ShowAlertAsync("Success", "The latest update has been downloaded.");
+        }
+        catch (Exception ex)
+        {
+            Log.Error(ex, "Error while updating from the server.");
+            await ShowErrorPopupAsync("Failed to get the latest update from the server.");
+        }
+    }
+
     public Task ShowErrorPopupAsync(string message) => DevicePopupHelper.ShowAlertAsync("Error", message);
 }
