@@ -27,7 +27,7 @@ public class PrintTests(AppFixture app)
     public void Print_WritesTheSelectedViewAsPdf(string fileName, bool landscape, string[] taps, string[] texts)
     {
         using var relay = Relay.Start();
-        using var home = new MatrixTripHome(relay.Path);
+        using var home = new DeviceHome(relay.Path);
         var temp = Directory.CreateTempSubdirectory("dalnevel-print-").FullName;
         var (oldTemp, oldPath) = (Environment.GetEnvironmentVariable("TMPDIR"), Environment.GetEnvironmentVariable("PATH"));
         Environment.SetEnvironmentVariable("TMPDIR", temp);
@@ -36,7 +36,7 @@ public class PrintTests(AppFixture app)
         {
             foreach (var tap in taps)
                 AppFixture.Screen.Tap(tap);
-            MatrixTripHome.TapThrough("successfully retrieved", "Retrieve", "Retrieve from Device");
+            DeviceHome.TapThrough("successfully retrieved", "Retrieve", "Retrieve from Device");
             AppFixture.Screen.Tap("Print");
 
             var pdf = Path.Combine(temp, fileName);

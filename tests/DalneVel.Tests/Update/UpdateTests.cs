@@ -53,7 +53,7 @@ public class UpdateTests(AppFixture app)
     static void Update(string message)
     {
         AppFixture.WaitForLine("(UPDATE)");
-        MatrixTripHome.TapThrough(message, "UPDATE");
+        DeviceHome.TapThrough(message, "UPDATE");
     }
 
     [Fact]
