@@ -20,7 +20,7 @@ public sealed class UpdateServer : IDisposable
     {
         if (!IsOpen())
         {
-            Script("");
+            Script("--no-seed");
             _started = true;
         }
         _container = new BlobServiceClient("UseDevelopmentStorage=true").GetBlobContainerClient("update-test-" + Guid.NewGuid().ToString("N"));
@@ -54,7 +54,7 @@ public sealed class UpdateServer : IDisposable
         while (!File.Exists(Path.Combine(dir.FullName, "DalneVel.sln")))
             dir = dir.Parent;
         var script = Path.Combine(dir.FullName, "stubs", "azurite", "start.sh");
-        using var process = Process.Start("bash", $"-c \"bash '{script}' --no-seed {argument} >/dev/null 2>&1\"");
+        using var process = Process.Start("bash", $"-c \"bash '{script}' {argument} >/dev/null 2>&1\"");
         process.WaitForExit();
     }
 
