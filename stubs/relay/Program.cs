@@ -87,7 +87,7 @@ public static class Program
     static void Log(string line) => Console.Error.WriteLine(line);
 }
 
-/// <summary>The relay's Modbus side: unit 100, functions 0x2B, 0x03, 0x04 and 0x06 over one table.</summary>
+/// <summary>The relay's Modbus side: unit 100, functions 0x2B, 0x03, 0x04, 0x06 and 0x10 over one table.</summary>
 public class Device
 {
     readonly Dictionary<ushort, ushort> _registers;
@@ -129,6 +129,15 @@ public class Device
                 if (!_registers.ContainsKey(address)) return Exception(function, 0x02);
                 _registers[address] = word;
                 return request.ToArray();
+
+            case 0x10:
+                // word is the register count; request[6] the byte count of the values that follow.
+                if (word == 0 || word > 123 || request[6] != word * 2 || request.Length != 9 + request[6]) return Exception(function, 0x03);
+                for (int i = 0; i < word; i++)
+                    if (!_registers.ContainsKey((ushort)(address + i))) return Exception(function, 0x02);
+                for (int i = 0; i < word; i++)
+                    _registers[(ushort)(address + i)] = (ushort)(request[7 + 2 * i] << 8 | request[8 + 2 * i]);
+                return Crc.Append(request[..6]);
 
             default:
                 return Exception(function, 0x01);

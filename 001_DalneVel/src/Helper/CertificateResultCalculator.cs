@@ -2,6 +2,7 @@ using DalneVel.Library.Models.Trip;
 
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 namespace DalneVel.Helper {
@@ -57,25 +58,30 @@ namespace DalneVel.Helper {
 
             if (resultParam != null) {
                 // Rounding both sides to two decimals lets floating point noise in the
-                // subtraction, such as 0.0500000001 against 0.05, still pass.
+                // subtraction, such as 0.0500000001 against 0.05 or 5.000000000000004 % against
+                // 5 %, still pass.
                 var roundedErrorSeconds = Math.Round(errorSeconds, 2);
                 var roundedSecondLimit = Math.Round(secondLimit, 2);
+                var roundedErrorPercent = Math.Round(errorPercent, 2);
+                var roundedPercentLimit = Math.Round(percentLimit, 2);
                 // A trip passes when either the percent error or the seconds error is within its
                 // limit.
-                resultParam.DisplayValue = (errorPercent <= percentLimit || roundedErrorSeconds <= roundedSecondLimit) ? "PASS" : "FAIL";
+                resultParam.DisplayValue = (roundedErrorPercent <= roundedPercentLimit || roundedErrorSeconds <= roundedSecondLimit) ? "PASS" : "FAIL";
             }
         }
 
         /// <summary>
         /// Computes (value × factor ÷ division) + offset. A value that does not parse gives 0, and
         /// other parts that do not parse fall back to 1, 1 and 0. Example: "120", "1", "100", "0"
-        /// gives 1.2.
+        /// gives 1.2. Model values and entries write decimals with a dot whatever the culture.
         /// </summary>
         public static double GetScaledValue(string rawValue, string factorStr, string divisionStr, string offsetStr) {
-            if (!double.TryParse(rawValue, out double val)) return 0;
-            double factor = double.TryParse(factorStr, out double f) ? f : 1;
-            double division = double.TryParse(divisionStr, out double d) ? d : 1;
-            double offset = double.TryParse(offsetStr, out double o) ? o : 0;
+            const NumberStyles style = NumberStyles.Float | NumberStyles.AllowThousands;
+            var culture = CultureInfo.InvariantCulture;
+            if (!double.TryParse(rawValue, style, culture, out double val)) return 0;
+            double factor = double.TryParse(factorStr, style, culture, out double f) ? f : 1;
+            double division = double.TryParse(divisionStr, style, culture, out double d) ? d : 1;
+            double offset = double.TryParse(offsetStr, style, culture, out double o) ? o : 0;
             return ((val * factor) / division) + offset;
         }
     }

@@ -153,8 +153,8 @@ namespace DalneVel.ViewModels
                         for (int i = 0; i < parm.BoAssignments.Count; i++)
                         {
                             // Bit i of the register maps to column i + 1, so at most the low 16
-                            // columns can be represented.
-                            bool isChecked = (value & (1 << i)) != 0;
+                            // columns can be represented; later columns read as unchecked.
+                            bool isChecked = i < 16 && (value & (1 << i)) != 0;
                             parm.BoAssignments[i].IsChecked = isChecked;
                             parm.BoAssignments[i].OriginalChecked = isChecked;
                         }
@@ -192,8 +192,8 @@ namespace DalneVel.ViewModels
 
         /// <summary>
         /// Writes each visible row that has edits as one register with function 0x06, reporting
-        /// progress as a percentage of all candidate rows. Succeeds if at least one write got a
-        /// reply.
+        /// progress as a percentage of the edited rows. Succeeds if at least one write got a
+        /// reply and no error ended the loop.
         /// </summary>
         public async Task<SaveResponseHelper> SaveBIMatrixToDeviceAsync(IProgress<double> progress = null)
         {
@@ -206,7 +206,7 @@ namespace DalneVel.ViewModels
 
             // Only rows from the first node are written, matching the rows shown.
             var matrixParams = matrixNode.Parameters.Where(parm => parm.IsVisible && parm.BoAssignments != null && parm.BoAssignments.Count > 0).ToList();
-            int total = matrixParams.Count;
+            int total = matrixParams.Count(parm => parm.BoAssignments.Any(a => a.IsChecked != a.OriginalChecked));
             int sentCount = 0;
 
             using ModbusSerialService modbusService = new ModbusSerialService(
@@ -227,17 +227,17 @@ namespace DalneVel.ViewModels
                     if (!parm.IsVisible || parm.BoAssignments == null || parm.BoAssignments.Count == 0)
                         continue;
 
-                    // Unchanged rows are skipped without counting toward progress, so progress may
-                    // not reach 100 when some rows are unchanged.
+                    // Unchanged rows are skipped; progress counts the changed ones.
                     bool hasChanges = parm.BoAssignments.Any(a => a.IsChecked != a.OriginalChecked);
                     if (!hasChanges) continue;
 
                     ushort valueToSend = 0;
                     // Mirrors the read mapping: column bitIndex + 1 sets bit bitIndex; e.g.
-                    // columns 1 and 3 checked give 0x0005. Bits past 15 do not fit the ushort.
+                    // columns 1 and 3 checked give 0x0005. Bits past 15 do not fit the ushort,
+                    // so later columns set none.
                     for (int bitIndex = 0; bitIndex < parm.BoAssignments.Count; bitIndex++)
                     {
-                        if (parm.BoAssignments[bitIndex].IsChecked)
+                        if (bitIndex < 16 && parm.BoAssignments[bitIndex].IsChecked)
                             valueToSend |= (ushort)(1 << bitIndex);
                     }
 
@@ -301,14 +301,16 @@ namespace DalneVel.ViewModels
             }
             catch (IOException ex)
             {
-                // An IO or other error ends the loop but still falls through to the anySuccess
-                // check, so rows written before the error count as a success.
+                // An IO or other error ends the loop with rows left unwritten, so the save fails
+                // even if rows before the error were written.
                 DeviceStatusNotifier.SetDisconnected();
                 Log.Error(ex, "Device disconnected.");
+                anySuccess = false;
             }
             catch (Exception ex)
             {
                 Log.Error(ex, "Error while writing BI matrix data to device.");
+                anySuccess = false;
             }
             finally
             {

@@ -157,9 +157,10 @@ public partial class EraseDataViewModel : ObservableObject
 
     public void Reset()
     {
-        // Clear individual data collections to prevent duplicating items on reload
-        EraseRecords.Clear();
-        ResetCountersData.Clear();
+        // Clear individual data collections to prevent duplicating items on reload; they are
+        // still null when the first configuration had no reset counters.
+        EraseRecords?.Clear();
+        ResetCountersData?.Clear();
 
        // The configuration is reloaded for the selected device before re-filtering, so the lists
        // reflect that device's settings.

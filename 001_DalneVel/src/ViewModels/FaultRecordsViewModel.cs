@@ -403,8 +403,8 @@ public partial class FaultRecordsViewModel : BasePaginationViewModel<FaultRecord
                                 // Each date-time part is picked by a substring of the parameter
                                 // name, and only the first match for each part counts. Branch
                                 // order matters: a name with "date" is taken as the day before
-                                // "min" or "sec" are checked, and the "sec" branch comes before
-                                // "millisecond".
+                                // "min" or "sec" are checked, and "millisecond", which contains
+                                // "sec", is checked before "sec".
                                 if (lower.Contains("date") && !dayValue.HasValue)
                                     dayValue = num.Value;
                                 else if (lower.Contains("month") && !monthValue.HasValue)
@@ -415,10 +415,10 @@ public partial class FaultRecordsViewModel : BasePaginationViewModel<FaultRecord
                                     hourValue = num.Value;
                                 else if (lower.Contains("min") && !minuteValue.HasValue)
                                     minuteValue = num.Value;
-                                else if (lower.Contains("sec") && !secondValue.HasValue)
-                                    secondValue = num.Value;
                                 else if (lower.Contains("millisecond") && !millisecondValue.HasValue)
                                     millisecondValue = num.Value;
+                                else if (lower.Contains("sec") && !secondValue.HasValue)
+                                    secondValue = num.Value;
                             }
 
                             string dispRaw = rec.GetDisplayValue(key);
@@ -624,7 +624,13 @@ public partial class FaultRecordsViewModel : BasePaginationViewModel<FaultRecord
         int paramStartAddr = startRegister + (addressOffset - _faultNode!.StartAddress);
 
         var raw = new byte[dataBytes];
-        if (dataBytes == 2)
+        if (dataBytes == 1)
+        {
+            // A one-byte value is the low byte of its register.
+            if (addressDataMap.ContainsKey(paramStartAddr))
+                raw[0] = addressDataMap[paramStartAddr][1];
+        }
+        else if (dataBytes == 2)
         {
             // A register that falls outside the response stays zero, so a short reply gives scaled
             // zeros and no exception.
@@ -651,7 +657,11 @@ public partial class FaultRecordsViewModel : BasePaginationViewModel<FaultRecord
 
         uint rawUInt;
 
-        if (dataBytes == 2)
+        if (dataBytes == 1)
+        {
+            rawUInt = raw[0];
+        }
+        else if (dataBytes == 2)
         {
             // Registers are big-endian, high byte first. Four-byte values put the register at the
             // lower address in the upper 16 bits.
@@ -663,8 +673,8 @@ public partial class FaultRecordsViewModel : BasePaginationViewModel<FaultRecord
         }
         else
         {
-            // Only 2- and 4-byte parameters are decoded. Any other size reads as raw 0 and still
-            // goes through offset and scaling.
+            // Only 1-, 2- and 4-byte parameters are decoded. Any other size reads as raw 0 and
+            // still goes through offset and scaling.
             rawUInt = 0;
         }
 
@@ -804,6 +814,7 @@ public partial class FaultRecordsViewModel : BasePaginationViewModel<FaultRecord
         catch (Exception ex)
         {
             Serilog.Log.Error(ex, "Error during CSV export");
+            await DevicePopupHelper.ShowAlertAsync("Error", "Export failed: " + ex.Message);
         }
     }
 }

@@ -129,9 +129,10 @@ public partial class MatrixViewModel : ObservableObject
                     if (dataOffset + 1 < data.Length)
                     {
                         // Each visible parameter holds one big-endian 16-bit word at its offset in
-                        // the response. Bit i of that word is column i+1 of the matrix.
+                        // the response. Bit i of that word is column i+1 of the matrix, so columns
+                        // past 16 read as unchecked.
                         var value = (ushort)((data[dataOffset] << 8) | data[dataOffset + 1]);
-                        var isChecked = (value & (1 << i)) != 0;
+                        var isChecked = i < 16 && (value & (1 << i)) != 0;
 
                         parm.BoAssignments[i].IsChecked = isChecked;
                         // OriginalChecked is set together with IsChecked, so a value read from the
@@ -177,7 +178,7 @@ public partial class MatrixViewModel : ObservableObject
         var visibleParms = firstNode.Parameters
             .Where(parm => parm.IsVisible && parm.BoAssignments != null && parm.BoAssignments.Count > 0).ToList();
 
-        var total = visibleParms.Count;
+        var total = visibleParms.Count(parm => parm.BoAssignments.Any(a => a.IsChecked != a.OriginalChecked));
         var sentCount = 0;
 
         using var modbusService = new ModbusSerialService(SelectedDeviceContext.SelectedPort!);
@@ -191,15 +192,16 @@ public partial class MatrixViewModel : ObservableObject
                 if (!parm.IsVisible || parm.BoAssignments == null || parm.BoAssignments.Count == 0)
                     continue;
 
-                // Unchanged parameters are skipped, so only edited registers are written. Progress
-                // then does not reach 100 unless every parameter changed.
+                // Unchanged parameters are skipped, so only edited registers are written; progress
+                // counts the edited ones.
                 var hasChanges = parm.BoAssignments.Any(a => a.IsChecked != a.OriginalChecked);
                 if (!hasChanges)
                     continue;
 
                 ushort wordValue = 0;
+                // Column i+1 sets bit i; columns past 16 have no bit in the word.
                 for (var i = 0; i < parm.BoAssignments.Count; i++)
-                    if (parm.BoAssignments[i].IsChecked)
+                    if (i < 16 && parm.BoAssignments[i].IsChecked)
                         wordValue |= (ushort)(1 << i);
 
 
@@ -216,7 +218,7 @@ public partial class MatrixViewModel : ObservableObject
                 if (response != null)
                 {
                     // A single accepted write makes the whole save count as successful, even if
-                    // other registers failed.
+                    // other registers got no reply.
                     anySuccess = true;
                     DeviceStatusNotifier.SetConnected();
                     foreach (var assignment in parm.BoAssignments)
@@ -256,10 +258,13 @@ public partial class MatrixViewModel : ObservableObject
         {
             DeviceStatusNotifier.SetDisconnected();
             Log.Error(ioEx, "Device disconnected.");
+            // The rows after the error were never written, so the save fails.
+            anySuccess = false;
         }
         catch (Exception ex)
         {
             Log.Error(ex, "Error while writing BO matrix data to device.");
+            anySuccess = false;
         }
         finally
         {

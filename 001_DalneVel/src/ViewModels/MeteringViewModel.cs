@@ -50,8 +50,9 @@ namespace DalneVel.ViewModels
 
             var paramList = MeteringParameters.ToList();
 
-            // Min and Max throw on an empty list, which the outer catch turns into a logged false
-            // return.
+            // Min and Max throw on an empty list, so nothing is read without parameters.
+            if (!paramList.Any())
+                return false;
             int minAddress = paramList.Min(p => p.Address);
             // Register count spans from the lowest address to the highest end address; DataBytes /
             // 2 converts bytes to 16-bit registers. Example: addresses 10 (2 bytes) and 12 (4

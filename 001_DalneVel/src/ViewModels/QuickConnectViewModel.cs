@@ -64,6 +64,7 @@ public partial class QuickConnectViewModel : ObservableObject {
             // The loading state shows during the 500 ms pause before the device list opens.
             IsLoading = true;
             await Task.Delay(500);
+            IsLoading = false;
             RequestOpenDeviceListPopup?.Invoke();
         }
     }

@@ -254,10 +254,11 @@ public partial class TripViewModel : ObservableObject
                 {
                     var enumValues = param.ShowList.Split('#');
                     int mappedIndex = Array.IndexOf(enumValues, param.Value);
-                    // A label that is not in the ShowList writes index 0 rather than skipping the
+                    // Value holds the option's index as the model stores it, or its label. A
+                    // label that is not in the ShowList writes index 0 rather than skipping the
                     // parameter, so an unmatched value still reaches the device as its first
                     // option.
-                    value = (ushort)(mappedIndex >= 0 ? mappedIndex : 0); // Default to 0 if not found
+                    value = (ushort)(mappedIndex >= 0 ? mappedIndex : ushort.TryParse(param.Value, out var rawIndex) ? rawIndex : 0); // Default to 0 if not found
                 }
                 else if (!ushort.TryParse(param.Value, out value))
                 {
@@ -293,7 +294,8 @@ public partial class TripViewModel : ObservableObject
 
                 if (response != null)
                 {
-                    // One acknowledged write is enough to report the whole group as saved.
+                    // One acknowledged write is enough to report the whole group as saved,
+                    // unless an error ends the loop.
                     anySuccess = true;
                     DeviceStatusNotifier.SetConnected();
                     Log.Information($"Wrote value {value} to address {address}.");
@@ -317,10 +319,13 @@ public partial class TripViewModel : ObservableObject
         {
             DeviceStatusNotifier.SetDisconnected();
             Log.Error(ex, "Device disconnected.");
+            // The parameters after the error were never written, so the save fails.
+            anySuccess = false;
         }
         catch (Exception ex)
         {
             Log.Error(ex, "Error while writing trip data to device.");
+            anySuccess = false;
         }
         finally
         {

@@ -54,6 +54,5 @@ public partial class MainPage : ContentPage
 
         var devicePage = MauiProgram.ServiceProvider.GetRequiredService<DevicePage>();
         Application.Current.OpenWindow(new Window(devicePage) { Title = "Device List" });
-        ((QuickConnectViewModel)BindingContext).IsLoading = false;
     }
 }

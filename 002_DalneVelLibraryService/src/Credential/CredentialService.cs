@@ -12,6 +12,7 @@ namespace DalneVel.Library.Service.Credential
         private static readonly AppConfig config = ConfigService.GetConfig();
         private static readonly byte[] key = Encoding.UTF8.GetBytes(config.EncryptionKey);
         private static readonly byte[] iv = Encoding.UTF8.GetBytes(config.EncryptionIV);
+        private const int HashIterations = 100_000;
         private readonly string filePath;
         private readonly string fixedUsername;
         private readonly string fixedPassword;
@@ -35,10 +36,22 @@ namespace DalneVel.Library.Service.Credential
                 var user = new User
                 {
                     Username = fixedUsername,
-                    Password = Encrypt(fixedPassword),
-                    MasterPassword = Encrypt(masterPassword)
+                    Password = HashPassword(fixedPassword),
+                    MasterPassword = HashPassword(masterPassword)
                 };
                 XmlHelper.SaveToFile(filePath, user);
+            }
+            else
+            {
+                // A file written by an earlier version holds the passwords encrypted with the
+                // shipped key; they are stored again as salted hashes.
+                var user = XmlHelper.LoadFromFile<User>(filePath);
+                if (!IsHashed(user.Password) || !IsHashed(user.MasterPassword))
+                {
+                    user.Password = IsHashed(user.Password) ? user.Password : HashPassword(Decrypt(user.Password));
+                    user.MasterPassword = IsHashed(user.MasterPassword) ? user.MasterPassword : HashPassword(Decrypt(user.MasterPassword));
+                    XmlHelper.SaveToFile(filePath, user);
+                }
             }
         }
 
@@ -51,15 +64,13 @@ namespace DalneVel.Library.Service.Credential
             isMasterLogin = false;
             message = null;
             var user = XmlHelper.LoadFromFile<User>(filePath);
-            var existedPassword = Decrypt(user.Password);
-            var existedMasterPassword = Decrypt(user.MasterPassword);
-            if (username == fixedUsername && password == existedMasterPassword)
+            if (username == fixedUsername && VerifyPassword(password, user.MasterPassword))
             {
                 isMasterLogin = true;
                 return true;
             }
 
-            if (username != fixedUsername || password != existedPassword)
+            if (username != fixedUsername || !VerifyPassword(password, user.Password))
             {
                 message = "Incorrect username or password.";
                 return false;
@@ -78,19 +89,17 @@ namespace DalneVel.Library.Service.Credential
         public bool UpdatePassword(string oldPassword, string newPassword, out string? message)
         {
             var user = XmlHelper.LoadFromFile<User>(filePath);
-            var existedPassword = Decrypt(user.Password);
-            var existedMasterPassword = Decrypt(user.MasterPassword);
             bool isUpdated = false;
 
-            if (existedPassword == oldPassword)
+            if (VerifyPassword(oldPassword, user.Password))
             {
-                user.Password = Encrypt(newPassword);
+                user.Password = HashPassword(newPassword);
                 isUpdated = true;
             }
 
-            if (existedMasterPassword == oldPassword)
+            if (VerifyPassword(oldPassword, user.MasterPassword))
             {
-                user.MasterPassword = Encrypt(newPassword);
+                user.MasterPassword = HashPassword(newPassword);
                 isUpdated = true;
             }
 
@@ -104,6 +113,27 @@ namespace DalneVel.Library.Service.Credential
             message = "Password updated successfully.";
             return true;
         }
+
+        /// <summary>
+        /// A salted PBKDF2 (SHA-256) hash of the password, stored as "salt:hash" in Base64.
+        /// </summary>
+        private static string HashPassword(string password)
+        {
+            var salt = RandomNumberGenerator.GetBytes(16);
+            var hash = Rfc2898DeriveBytes.Pbkdf2(password, salt, HashIterations, HashAlgorithmName.SHA256, 32);
+            return $"{Convert.ToBase64String(salt)}:{Convert.ToBase64String(hash)}";
+        }
+
+        private static bool VerifyPassword(string password, string stored)
+        {
+            var parts = stored.Split(':');
+            var salt = Convert.FromBase64String(parts[0]);
+            var hash = Convert.FromBase64String(parts[1]);
+            return CryptographicOperations.FixedTimeEquals(hash, Rfc2898DeriveBytes.Pbkdf2(password, salt, HashIterations, HashAlgorithmName.SHA256, hash.Length));
+        }
+
+        // Base64 has no ':', so an encrypted value from an earlier version is told apart.
+        private static bool IsHashed(string stored) => stored.Contains(':');
 
         public static string Encrypt(string plainText)
         {

@@ -167,7 +167,7 @@ namespace DalneVel.Library.Service.Device
                         if ((functionCode & 0x80) == 0x80 && responseBuffer.Count >= 5)
                         {
                             // For NAK responses, we need to verify CRC first
-                            if (!ValidateResponseCRC(responseBuffer.ToArray()))
+                            if (!ValidateResponseCRC(responseBuffer.Take(5).ToArray()))
                             {
                                 Log.Error("CRC validation failed (NAK response).");
                                 throw new CrcValidationException("Packet Error, Please Retry");
@@ -189,7 +189,7 @@ namespace DalneVel.Library.Service.Device
                             // If we have enough data, validate CRC
                             if (responseBuffer.Count >= totalNeeded)
                             {
-                                var allBytes = responseBuffer.ToArray();
+                                var allBytes = responseBuffer.Take(totalNeeded).ToArray();
                                 if (!ValidateResponseCRC(allBytes))
                                 {
                                     Log.Error("CRC validation failed (0x03/0x04).");
@@ -204,7 +204,7 @@ namespace DalneVel.Library.Service.Device
                         // For command 06 (often 8 bytes: [Addr(1), Func(1), Reg(2), Value(2), CRC1, CRC2])
                         else if (functionCode == 0x06 && responseBuffer.Count >= 8)
                         {
-                            var allBytes = responseBuffer.ToArray();
+                            var allBytes = responseBuffer.Take(8).ToArray();
                             if (!ValidateResponseCRC(allBytes))
                             {
                                 Log.Error("CRC validation failed (0x06).");

@@ -42,6 +42,7 @@ namespace DalneVel.Library.Service.DeviceInfo
             _deviceRootModel = XmlHelper.DeserializeXmlFile<DeviceRootModel>(_xmlPath, out error);
             if (_deviceRootModel == null)
             {
+                _lookupRegistry.Clear();
                 onError?.Invoke(error ?? "Failed to load XML file.");
                 return;
             }
@@ -59,14 +60,14 @@ namespace DalneVel.Library.Service.DeviceInfo
 
         public Settings GetSettings() => _deviceRootModel?.Settings;
 
-        public DataRecordsModel GetDataRecords() => _deviceRootModel.DataRecordsModel;
+        public DataRecordsModel GetDataRecords() => _deviceRootModel?.DataRecordsModel;
 
-        public TripModel GetTripTestRecord() => _deviceRootModel.TripTest;
-        public TripModel GetTripRecord() => _deviceRootModel.Trip;
+        public TripModel GetTripTestRecord() => _deviceRootModel?.TripTest;
+        public TripModel GetTripRecord() => _deviceRootModel?.Trip;
 
-        public TripModel GetCalibrationRecord() => _deviceRootModel.CalibrationModel;
+        public TripModel GetCalibrationRecord() => _deviceRootModel?.CalibrationModel;
 
-        public List<calibPhaseTableModel> GetCalibrationPhaseTable() => _deviceRootModel.CalibPhaseTables;
+        public List<calibPhaseTableModel> GetCalibrationPhaseTable() => _deviceRootModel?.CalibPhaseTables;
 
         // ------------------------------------------------------------
 

@@ -1,5 +1,7 @@
 using DalneVel.Library.Context;
+using DalneVel.Library.Service.DeviceInfo;
 using DalneVel.Tests.Support;
+using DalneVel.ViewModels;
 using Xunit;
 
 namespace DalneVel.Tests.Erase;
@@ -24,6 +26,20 @@ public class EraseTests(AppFixture app)
         AppFixture.WaitForLine(status);
 
         Assert.Equal(1, relay.Read(register));
+    }
+
+    /// <summary>Built while a model with no reset counters was selected, the lists fill on Reset for the next model.</summary>
+    [Fact]
+    public void Reset_AfterAModelWithoutResetCounters_ListsTheSelectedModelsItems()
+    {
+        SelectedDeviceContext.SelectedDeviceDbName = "NO-SUCH-MODEL";
+        var viewModel = new EraseDataViewModel(new DeviceModelDetailService());
+        SelectedDeviceContext.SelectedDeviceDbName = "DVR-9000-SAMPLE";
+
+        viewModel.Reset();
+
+        Assert.Equal(["Event Records", "Fault Records"], viewModel.EraseRecords.Select(r => r.ParameterName));
+        Assert.Equal(2, viewModel.ResetCountersData.Count);
     }
 
     [Fact]

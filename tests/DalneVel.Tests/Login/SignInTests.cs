@@ -1,3 +1,5 @@
+using DalneVel.Library.Helper;
+using DalneVel.Library.Models.Login;
 using DalneVel.Library.Service.Credential;
 using DalneVel.Tests.Device;
 using DalneVel.Tests.Support;
@@ -5,6 +7,7 @@ using DalneVel.ViewModels.LoginViewModels;
 using DalneVel.Views;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Controls;
+using Microsoft.Maui.Storage;
 using Xunit;
 using MauiApp = Microsoft.Maui.Controls.Application;
 
@@ -55,6 +58,35 @@ public class SignInTests(AppFixture app)
         {
             Assert.True(Credentials.ValidatePassword(user, password, out _, out var isMasterLogin));
             Assert.Equal(master, isMasterLogin);
+        }
+    }
+
+    /// <summary>
+    /// users.xml keeps salted hashes, not the passwords encrypted with the shipped key; a file an
+    /// earlier version wrote that way is stored again hashed and still signs in.
+    /// </summary>
+    [Fact]
+    public void UsersFile_HoldsNoPasswordTheShippedKeyDecrypts_AndAnEncryptedFileStillSignsIn()
+    {
+        var path = Path.Combine(FileSystem.AppDataDirectory, "Pdb", "users.xml");
+        _ = Credentials;
+        var saved = File.ReadAllText(path);
+        string[] encrypted = [CredentialService.Encrypt("admin@123"), CredentialService.Encrypt("master@123")];
+        try
+        {
+            foreach (var text in encrypted)
+                Assert.DoesNotContain(text, saved);
+
+            XmlHelper.SaveToFile(path, new User { Username = "admin", Password = encrypted[0], MasterPassword = encrypted[1] });
+            var service = new CredentialService();
+            foreach (var text in encrypted)
+                Assert.DoesNotContain(text, File.ReadAllText(path));
+            Assert.Equal(1, SignIn("admin", "admin@123").Opened);
+            Assert.True(service.ValidatePassword("admin", "master@123", out _, out var isMasterLogin) && isMasterLogin);
+        }
+        finally
+        {
+            File.WriteAllText(path, saved);
         }
     }
 

@@ -1,3 +1,4 @@
+using DalneVel.Library.Json.JModel;
 using DalneVel.Tests.Support;
 using DalneVel.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
@@ -52,6 +53,34 @@ public class MatrixTests(AppFixture app)
         Assert.Contains("  [ ] " + cell, AppFixture.Screen.Render());
         var lines = DeviceHome.TapThrough("successfully retrieved", "Retrieve", "Retrieve from Device");
         Assert.Contains("  [x] " + cell, lines);
+    }
+
+    /// <summary>
+    /// A DI matrix of 33 columns: a row's word has 16 bits, so column 33 is no bit at all, not bit
+    /// 0 (Remote Trip 784 = 0x0001, CB Closed Status 785 = 0x0002).
+    /// </summary>
+    [Fact]
+    public void BI_ColumnsPastTheWordsBits_ReadUnchecked_AndSaveNoBit()
+    {
+        using var relay = Relay.Start();
+        using var home = new DeviceHome(relay.Path);
+        AppFixture.Screen.Tap("BI Matrix");
+        var rows = AppFixture.OnUi(() =>
+        {
+            var parameters = MauiProgram.ServiceProvider.GetRequiredService<BIMatrixViewModel>().VisibleParameters.ToList();
+            foreach (var parm in parameters)
+                while (parm.BoAssignments.Count < 33)
+                    parm.BoAssignments.Add(new BOAssignment { Index = parm.BoAssignments.Count + 1 });
+            return parameters;
+        });
+
+        DeviceHome.TapThrough("successfully retrieved", "Retrieve", "Retrieve from Device");
+        Assert.True(rows[0].BoAssignments[0].IsChecked);
+        Assert.False(rows[0].BoAssignments[32].IsChecked);
+
+        AppFixture.OnUi(() => rows[1].BoAssignments[32].IsChecked = true);
+        DeviceHome.TapThrough("BI Matrix has been successfully saved to the device.", "Save", "Save to Device");
+        Assert.Equal(0x0002, relay.Read(785));
     }
 
     [Theory]

@@ -1,5 +1,7 @@
 using DalneVel.Library.Context;
+using DalneVel.Library.Service.DeviceInfo;
 using DalneVel.Tests.Support;
+using DalneVel.ViewModels;
 using Xunit;
 
 namespace DalneVel.Tests.Metering;
@@ -48,5 +50,15 @@ public class MeteringTests(AppFixture app)
         AppFixture.Screen.Tap("OK");
         Assert.Equal(new[] { "A" }, Card("R-Phase Current"));
         Assert.False(SelectedDeviceContext.IsDeviceAvailable);
+    }
+
+    [Fact]
+    public void Refresh_WithNoVisibleParameters_ReadsNothing()
+    {
+        SelectedDeviceContext.SelectedDeviceDbName = "NO-SUCH-MODEL";
+        var viewModel = new MeteringViewModel(new DeviceModelDetailService());
+        SelectedDeviceContext.SelectedPort = "/dev/ttyS0";
+
+        Assert.False(viewModel.RefreshMeteringValuesAsync().Result);
     }
 }

@@ -69,16 +69,43 @@ public class SettingsTests(AppFixture app)
         Screen.Tap("Set Value");
         Assert.Equal("Very Inverse", Value(node, "I> Curve"));
         Assert.Equal("1.5", Value(node, "I> Pickup"));
+        // A 4-byte value takes both its registers, high word first.
+        AppFixture.OnUi(() => Param(node, "Breaker Operations Limit").SelectedValue = "100000");
 
         DeviceHome.TapThrough("Settings have been successfully saved to the device.", "Save", "Save to Device");
         Assert.Equal(150, relay.Read(256));
         Assert.Equal(1, relay.Read(257));
         Assert.Equal(20, relay.Read(258));
+        Assert.Equal((1, 0x86A0), (relay.Read(260), relay.Read(261)));
 
         var again = Open(home, "Protection", "Over Current");
         Assert.Equal("1.5", Value(again, "I> Pickup"));
         Assert.Equal("0.2", Value(again, "I> Time Multiplier"));
         DeviceHome.TapThrough("No parameter values have been modified to save.", "Save", "Save to Device");
+    }
+
+    /// <summary>The port goes with the relay right after the first of two writes: the save fails.</summary>
+    [Fact]
+    public void Save_PortLostAfterTheFirstWrite_Fails()
+    {
+        var relay = Relay.Start();
+        using var home = new DeviceHome(relay.Path);
+        var node = Open(home, "Protection", "Over Current");
+        AppFixture.OnUi(() =>
+        {
+            Param(node, "I> Pickup").SelectedValue = "1.5";
+            return Param(node, "I> Time Multiplier").SelectedValue = "0.2";
+        });
+
+        var result = node.SaveSettingsToDeviceAsync(new OnReport(relay.Dispose)).Result;
+
+        Assert.False(result.Success);
+        Assert.Equal("Failed to save settings to the device. Please check your connection and try again.", result.ErrorMessage);
+    }
+
+    sealed class OnReport(Action action) : IProgress<double>
+    {
+        public void Report(double value) => action();
     }
 
     [Fact]

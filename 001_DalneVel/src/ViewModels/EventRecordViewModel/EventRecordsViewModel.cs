@@ -430,9 +430,15 @@ namespace DalneVel.ViewModels.EventRecordViewModel
             int absoluteAddress = addressDataMap.Keys.Min() + (address - _eventNode!.StartAddress);
             byte[] buffer = new byte[bytes];
 
-            // Only 2- and 4-byte widths are decoded. Any other width gives a raw value of 0, so
-            // the result is just offset * factor / divisor.
-            if (bytes == 2)
+            // 1-, 2- and 4-byte widths are decoded; a 1-byte value is the low byte of its
+            // register. Any other width gives a raw value of 0, so the result is just
+            // offset * factor / divisor.
+            if (bytes == 1)
+            {
+                if (addressDataMap.ContainsKey(absoluteAddress))
+                    buffer[0] = addressDataMap[absoluteAddress][1];
+            }
+            else if (bytes == 2)
             {
                 if (addressDataMap.ContainsKey(absoluteAddress))
                 {
@@ -464,7 +470,7 @@ namespace DalneVel.ViewModels.EventRecordViewModel
                 ? (UInt16)((buffer[0] << 8) | buffer[1])
                 : bytes == 4
                     ? (UInt32)((buffer[0] << 24) | (buffer[1] << 16) | (buffer[2] << 8) | buffer[3])
-                    : 0u;
+                    : bytes == 1 ? buffer[0] : 0u;
 
             // Example: raw 250, Offset 0, Factor 1, Divison 10 gives 25. A zero divisor gives
             // infinity or NaN rather than throwing, because this is double arithmetic.
@@ -546,15 +552,15 @@ namespace DalneVel.ViewModels.EventRecordViewModel
                                 var lower = paramName.ToLowerInvariant();
                                 // A date part is picked by a substring of the parameter name, and
                                 // the first match wins. The order matters: a "millisecond" name
-                                // contains "sec" and "min", so it fills minute unless minute is
-                                // already set. The day part is matched by "date".
+                                // contains "sec", so it is checked before "sec". The day part is
+                                // matched by "date".
                                 if (lower.Contains("date") && day == null) day = raw.Value;
                                 else if (lower.Contains("month") && month == null) month = raw.Value;
                                 else if (lower.Contains("year") && year == null) year = raw.Value;
                                 else if (lower.Contains("hour") && hour == null) hour = raw.Value;
                                 else if (lower.Contains("min") && minute == null) minute = raw.Value;
-                                else if (lower.Contains("sec") && second == null) second = raw.Value;
                                 else if (lower.Contains("millisecond") && ms == null) ms = raw.Value;
+                                else if (lower.Contains("sec") && second == null) second = raw.Value;
                             }
 
                             // Display value (prefer "_display" from ShowList or DataTable)
@@ -841,6 +847,7 @@ namespace DalneVel.ViewModels.EventRecordViewModel
             catch (Exception ex)
             {
                 Log.Error(ex, "Error during CSV export");
+                await DevicePopupHelper.ShowAlertAsync("Error", "Export failed: " + ex.Message);
             }
         }
 

@@ -364,7 +364,8 @@ namespace DalneVel.ViewModels.SettingViewModels
             using var modbusService = new ModbusSerialService(SelectedDeviceContext.SelectedPort, 9600, Parity.None, 8, StopBits.One);
 
             bool anySuccess = false;
-            int total = allParams.Count;
+            // Progress counts the changed values only, the ones that are written.
+            int total = allParams.Count(p => !string.IsNullOrWhiteSpace(p.SelectedValue) && !string.Equals(p.SelectedValue, p.OriginalValue, StringComparison.Ordinal));
             int sentCount = 0;
 
             try
@@ -378,11 +379,11 @@ namespace DalneVel.ViewModels.SettingViewModels
                         continue;
 
                     ushort address = (ushort)param.Address;
-                    ushort writeValue;
+                    int writeValue;
 
                     if (param.IsExit == 1 && param.SelectedValue.Equals("Off", StringComparison.OrdinalIgnoreCase))
                     {
-                        writeValue = (ushort)param.MaxValue;
+                        writeValue = param.MaxValue;
                     }
                     else if (!string.IsNullOrWhiteSpace(param.ShowList))
                     {
@@ -402,21 +403,31 @@ namespace DalneVel.ViewModels.SettingViewModels
                         // This reverses the read scaling. For example, 123.4 with Offset 0,
                         // Division 10 and Factor 1 writes 1234. Text that does not parse is
                         // skipped silently and does not count toward progress.
-                        writeValue = (ushort)Math.Round((settingValue - param.Offset) * param.Division / param.Factor);
+                        writeValue = (int)Math.Round((settingValue - param.Offset) * param.Division / param.Factor);
                     }
 
                     byte id = 0x64;
                     byte func = 0x06;
 
-                    byte[] request = new byte[]
-                    {
-                        id, func,
-                        (byte)(address >> 8), (byte)(address & 0xFF),
-                        (byte)(writeValue >> 8), (byte)(writeValue & 0xFF)
-                    };
+                    // A 4-byte value fills its two registers, high word first as the read takes
+                    // it, in one write multiple registers (function 0x10), so a negative value
+                    // keeps its two's complement.
+                    byte[] request = param.DataBytes == 4
+                        ? new byte[]
+                        {
+                            id, 0x10,
+                            (byte)(address >> 8), (byte)(address & 0xFF), 0, 2, 4,
+                            (byte)(writeValue >> 24), (byte)(writeValue >> 16), (byte)(writeValue >> 8), (byte)writeValue
+                        }
+                        : new byte[]
+                        {
+                            id, func,
+                            (byte)(address >> 8), (byte)(address & 0xFF),
+                            (byte)(writeValue >> 8), (byte)(writeValue & 0xFF)
+                        };
 
-                    // A function 06 reply echoes the 6 request bytes plus a 2-byte CRC, so 8 bytes
-                    // are expected.
+                    // A function 06 reply echoes the 6 request bytes plus a 2-byte CRC, and a
+                    // function 10 reply its first 6, so 8 bytes are expected.
                     var response = modbusService.SendCommandWithRetries(request, 8, shouldThrowIfNoResponse: true);
                     if (response != null)
                     {
@@ -434,8 +445,6 @@ namespace DalneVel.ViewModels.SettingViewModels
                     }
 
                     sentCount++;
-                    // The total includes unchanged and skipped parameters, so progress reaches 100
-                    // only when every visible parameter is written.
                     double percent = (double)sentCount / total * 100.0;
                     progress?.Report(percent);
 
@@ -462,21 +471,23 @@ namespace DalneVel.ViewModels.SettingViewModels
             {
                 DeviceStatusNotifier.SetDisconnected();
                 Serilog.Log.Error(ex, "Device disconnected.");
+                anySuccess = false;
             }
             catch (Exception ex)
             {
                 Serilog.Log.Error(ex, "Error while writing settings to device.");
+                anySuccess = false;
             }
             finally
             {
                 modbusService.Close();
             }
 
-            // After an IO or other exception, the method still succeeds if any earlier write in
-            // the loop got a reply.
+            // An IO or other exception ends the loop with changes left unwritten, so the save
+            // fails even if earlier writes got a reply.
             if (!anySuccess)
             {
-                return SaveResponseHelper.Failed("Connection Error", "Failed to save BI Matrix to the device. Please check your connection and try again.");
+                return SaveResponseHelper.Failed("Connection Error", "Failed to save settings to the device. Please check your connection and try again.");
             }
 
             return SaveResponseHelper.Successful();

@@ -256,9 +256,10 @@ namespace DalneVel.ViewModels.TripCertificateViewModel
                         }
                         else if (!string.IsNullOrWhiteSpace(param.ShowList))
                         {
+                            // Value holds the option's index as the model stores it, or its label.
                             var options = param.ShowList.Split('#');
                             int index = Array.IndexOf(options, param.Value);
-                            value = (ushort)(index >= 0 ? index : 0);
+                            value = (ushort)(index >= 0 ? index : ushort.TryParse(param.Value, out var rawIndex) ? rawIndex : 0);
                         }
                         else if (!ushort.TryParse(param.Value, out value))
                         {
@@ -317,10 +318,13 @@ namespace DalneVel.ViewModels.TripCertificateViewModel
                 {
                     DeviceStatusNotifier.SetDisconnected();
                     Log.Error(ioEx, "Device disconnected.");
+                    // The parameters after the error were never written, so the save fails.
+                    anySuccess = false;
                 }
                 catch (Exception ex)
                 {
                     Log.Error(ex, "Error while writing trip data to device.");
+                    anySuccess = false;
                 }
                 finally
                 {

@@ -1,4 +1,5 @@
 using DalneVel.Library.Behaviour;
+using System.Globalization;
 using DalneVel.Library.Enum;
 using DalneVel.Library.Helper.MasterConverter;
 using DalneVel.ViewModels;
@@ -171,7 +172,7 @@ public partial class CalibrationCertificateView : ContentView
     {
         if (sender is Entry entry)
         {
-            if (decimal.TryParse(entry.Text, out decimal value))
+            if (decimal.TryParse(entry.Text, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal value))
             {
                 // The presence of a stop, not the parsed value, decides the format, so "5."
                 // becomes "5.00" while "5" stays "5".
@@ -182,7 +183,7 @@ public partial class CalibrationCertificateView : ContentView
                     if (value > 999.99m) value = 999.99m;
 
                     // Typed "7.5" shows as "7.50"; values above 999.99 are capped first.
-                    entry.Text = value.ToString("0.00");
+                    entry.Text = value.ToString("0.00", CultureInfo.InvariantCulture);
                 }
                 else
                 {

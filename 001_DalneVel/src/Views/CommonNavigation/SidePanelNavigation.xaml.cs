@@ -502,9 +502,10 @@ public partial class SidePanelNavigation : ContentPage
                 }
             }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-            Log.Error("Device is not Connected");
+            Log.Error(ex, "Device save failed.");
+            await ShowSuccessPopupWithOverlayAsync("Device is not connected or an unexpected error occurred.", "Error");
         }
         finally
         {

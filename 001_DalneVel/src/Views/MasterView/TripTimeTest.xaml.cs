@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Globalization;
 using System.Runtime.CompilerServices;
 using System;
 using CommunityToolkit.Maui.Views;
@@ -57,13 +58,13 @@ public partial class TripTimeTest : ContentView
     private void OnUserValueUnfocused(object sender, FocusEventArgs e)
     {
         // Empty or unparsable text is left as it is.
-        if (sender is Entry entry && decimal.TryParse(entry.Text, out var value))
+        if (sender is Entry entry && decimal.TryParse(entry.Text, NumberStyles.Number, CultureInfo.InvariantCulture, out var value))
         {
             if (entry.Text.Contains('.'))
             {
                 if (value < 0m) value = 0m;
                 if (value > 999.99m) value = 999.99m;
-                entry.Text = value.ToString("0.00");
+                entry.Text = value.ToString("0.00", CultureInfo.InvariantCulture);
             }
             else
             {

@@ -1,4 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
+using System.Globalization;
 using System.Text.RegularExpressions;
 using DalneVel.Library.Behaviour;
 using DalneVel.Library.Helper.MasterConverter;
@@ -181,7 +182,7 @@ public partial class TripView : ContentView
     
     private void OnUserValueUnfocused(object? sender, FocusEventArgs e)
 	{
-    if (sender is Entry entry && decimal.TryParse(entry.Text, out var val))
+    if (sender is Entry entry && decimal.TryParse(entry.Text, NumberStyles.Number, CultureInfo.InvariantCulture, out var val))
     {
         // The dot decides the range, so "5." parses as 5 and becomes "5.00", while "1000000"
         // without a dot is clamped to "999999".
@@ -190,7 +191,7 @@ public partial class TripView : ContentView
             // ✅ decimal value → clamp 0 – 999.99
             if (val < 0) val = 0;
             if (val > 999.99m) val = 999.99m;
-            entry.Text = val.ToString("0.00");
+            entry.Text = val.ToString("0.00", CultureInfo.InvariantCulture);
         }
         else
         {
