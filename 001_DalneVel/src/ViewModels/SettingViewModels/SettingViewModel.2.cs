@@ -1,6 +1,0 @@
-namespace DalneVel.ViewModels.SettingViewModels;
-
-public partial class SettingViewModel
-{
-    
-}
