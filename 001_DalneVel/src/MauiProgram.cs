@@ -39,7 +39,7 @@ namespace DalneVel
 
         public static MauiApp CreateMauiApp()
         {
-            //Serialooger
+            // Serilog logger
             var logPath = Path.Combine(
       AppContext.BaseDirectory, // write next to the EXE / program root
       "logs", // subfolder

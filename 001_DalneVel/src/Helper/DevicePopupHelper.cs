@@ -47,7 +47,7 @@ namespace DalneVel.Helper {
                 _isPopupInProgress = false;
                 onAfterPopup?.Invoke();
             };
-            await DalneVel.Views.CommonNavigation.SidePanelNavigation.Instance.ShowPopupAsync<CustomAlertPopup>(popup);
+            await SidePanelNavigation.Instance.ShowPopupAsync(popup);
         }
 
         public static async Task ShowAlertAsync(string title, string message, Action onAfterPopup = null) {
@@ -56,24 +56,24 @@ namespace DalneVel.Helper {
             _isPopupInProgress = true;
             var popup = new CustomAlertPopup();
             popup.SetMessage(message, title);
-            DalneVel.Views.CommonNavigation.SidePanelNavigation.Instance.ShowModalOverlay();
+            SidePanelNavigation.Instance.ShowModalOverlay();
 
             popup.OkClicked = () => {
-                DalneVel.Views.CommonNavigation.SidePanelNavigation.Instance.HideModalOverlay();
+                SidePanelNavigation.Instance.HideModalOverlay();
                 _isPopupInProgress = false;
                 onAfterPopup?.Invoke();
             };
             popup.CancelClicked = () => {
-                DalneVel.Views.CommonNavigation.SidePanelNavigation.Instance.HideModalOverlay();
+                SidePanelNavigation.Instance.HideModalOverlay();
                 _isPopupInProgress = false;
                 onAfterPopup?.Invoke();
             };
             popup.ClosedClicked = () => {
-                DalneVel.Views.CommonNavigation.SidePanelNavigation.Instance.HideModalOverlay();
+                SidePanelNavigation.Instance.HideModalOverlay();
                 _isPopupInProgress = false;
                 onAfterPopup?.Invoke();
             };
-            await DalneVel.Views.CommonNavigation.SidePanelNavigation.Instance.ShowPopupAsync<CustomAlertPopup>(popup);
+            await SidePanelNavigation.Instance.ShowPopupAsync(popup);
         }
     }
 }

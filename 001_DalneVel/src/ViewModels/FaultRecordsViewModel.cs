@@ -151,8 +151,8 @@ public partial class FaultRecordsViewModel : BasePaginationViewModel<FaultRecord
         // cast to ushort.
         var command = new byte[]
         {
-            (byte)0x64,
-            (byte)functionCode,
+            0x64,
+            functionCode,
             (byte)(counterAddress >> 8), 
             (byte)(counterAddress & 0xFF), 
             (byte)((ushort)recordNumber >> 8), 
@@ -186,7 +186,7 @@ public partial class FaultRecordsViewModel : BasePaginationViewModel<FaultRecord
         {
             Serilog.Log.Error(ex, "CRC validation failed while reading metering values.");
             DeviceStatusNotifier.SetDisconnected();
-            await DalneVel.Helper.DevicePopupHelper.ShowAlertAsync("Connection Failed", ex.Message);
+            await DevicePopupHelper.ShowAlertAsync("Connection Failed", ex.Message);
             return false;
         }
         catch (Exception ex)
@@ -224,12 +224,12 @@ public partial class FaultRecordsViewModel : BasePaginationViewModel<FaultRecord
         // of 2, 4 and 1 bytes give 1 + 2 + 1 = 4 registers.
         ushort lengthRegisters = (ushort)parameters.Sum(p => (p.DataBytes + 1) / 2);
 
-        int recordCount = _faultNode.DataPacketCount;
+        int dataPacketCount = _faultNode.DataPacketCount;
         int selectedRecordIndex = SelectedRecordNumber ?? 1;
         // Records sit back to back from StartAddress, each DataPacketCount registers long. With
         // StartAddress 1000, DataPacketCount 20 and record 3 selected, the read starts at 1000 + 2
         // * 20 = 1040. With no selection it reads record 1.
-        ushort startAddr = (ushort)(_faultNode.StartAddress + (selectedRecordIndex - 1) * recordCount);
+        ushort startAddr = (ushort)(_faultNode.StartAddress + (selectedRecordIndex - 1) * dataPacketCount);
 
         var command = new byte[]
         {
@@ -337,7 +337,7 @@ public partial class FaultRecordsViewModel : BasePaginationViewModel<FaultRecord
         {
             Serilog.Log.Error(ex, "CRC validation failed while reading metering values.");
             DeviceStatusNotifier.SetDisconnected();
-            await DalneVel.Helper.DevicePopupHelper.ShowAlertAsync("Connection Failed", ex.Message);
+            await DevicePopupHelper.ShowAlertAsync("Connection Failed", ex.Message);
             return;
         }
         catch (IOException ex)
@@ -454,9 +454,9 @@ public partial class FaultRecordsViewModel : BasePaginationViewModel<FaultRecord
                 }
                 else if (string.Equals(datatype, "DV", StringComparison.OrdinalIgnoreCase) || string.Equals(datatype, "DC", StringComparison.OrdinalIgnoreCase))
                 {
-                    if (int.TryParse(indexString, out var idx2) && indexToKey.TryGetValue(idx2, out var key2))
+                    if (int.TryParse(indexString, out var paramIdx) && indexToKey.TryGetValue(paramIdx, out var key))
                     {
-                        int? rawVal = rec.GetIntValue(key2);
+                        int? rawVal = rec.GetIntValue(key);
                         if (rawVal != null && faultNode.RecordsTable != null)
                         {
                             // The table is keyed by the raw integer as text. DV shows the mapped
@@ -472,7 +472,7 @@ public partial class FaultRecordsViewModel : BasePaginationViewModel<FaultRecord
                         }
                         if (string.IsNullOrEmpty(text))
                         {
-                            text = rec.GetDisplayValue(key2) ?? string.Empty;
+                            text = rec.GetDisplayValue(key) ?? string.Empty;
                         }
                     }
                 }
@@ -543,11 +543,11 @@ public partial class FaultRecordsViewModel : BasePaginationViewModel<FaultRecord
                     return;
                 }
             }
-            var label2 = _deviceDetailService.ResolveLookupLabel(param.ShowList, (int)computedValue);
-            if (!string.IsNullOrEmpty(label2))
+            var lookupLabel = _deviceDetailService.ResolveLookupLabel(param.ShowList, (int)computedValue);
+            if (!string.IsNullOrEmpty(lookupLabel))
             {
                 record.SetValue(paramName, computedValue);
-                record.SetValue(paramName + "_display", label2);
+                record.SetValue(paramName + "_display", lookupLabel);
                 return;
             }
 
@@ -607,15 +607,15 @@ public partial class FaultRecordsViewModel : BasePaginationViewModel<FaultRecord
     /// </returns>
     private double ExtractParameterValue(
         Dictionary<int, byte[]> addressDataMap,
-        dynamic param,
+        RecordParamModel param,
         int recordIndex,
         int recordCount)
     {
         int addressOffset = param.Address;
         int dataBytes = param.DataBytes;
-        double factor = (double)param.Factor;
-        double offset = (double)param.Offset;
-        double dividend = (double)param.Divison;
+        double factor = param.Factor;
+        double offset = param.Offset;
+        double divisor = param.Divison;
         int startRegister = addressDataMap.Keys.Min();
         // Parameter addresses in the configuration are absolute. Subtracting the node's
         // StartAddress makes them offsets, which are then applied to the first register actually
@@ -681,8 +681,7 @@ public partial class FaultRecordsViewModel : BasePaginationViewModel<FaultRecord
         // The offset is added before scaling. A raw value of 250 with offset 0, factor 1 and
         // Divison 10 gives 25. A Divison of 0 yields infinity or NaN, not an exception, because
         // this is double arithmetic.
-        double calculated = (rawUInt + offset) * factor / dividend;
-        return calculated;
+        return (rawUInt + offset) * factor / divisor;
     }
 
     /// <summary>
@@ -809,7 +808,7 @@ public partial class FaultRecordsViewModel : BasePaginationViewModel<FaultRecord
             };
             completedMessage.CancelClicked = completedMessage.OkClicked;
             completedMessage.ClosedClicked = completedMessage.OkClicked;
-            var _ = await SidePanelNavigation.Instance.ShowPopupAsync(completedMessage);
+            await SidePanelNavigation.Instance.ShowPopupAsync(completedMessage);
         }
         catch (Exception ex)
         {

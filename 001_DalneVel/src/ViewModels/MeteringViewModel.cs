@@ -111,7 +111,7 @@ namespace DalneVel.ViewModels
                     if (param.DataBytes == 2)
                     {
                         ushort reg1 = (ushort)((value[0] << 8) + value[1]);
-                        val = (reg1 + param.Offset) * (double)param.Factor / param.Divison;
+                        val = (reg1 + param.Offset) * param.Factor / param.Divison;
                     }
                     else if (param.DataBytes == 4)
                     {
@@ -122,9 +122,9 @@ namespace DalneVel.ViewModels
                         // is the high word, e.g. reg1 = 1, reg2 = 2 gives 65538.
                         double combined = (reg2 == 0)
                             ? reg1
-                            : (double)(uint)(reg1 << 16 | reg2);
+                            : (uint)(reg1 << 16 | reg2);
 
-                        val = (combined + param.Offset) * (double)param.Factor / param.Divison;
+                        val = (combined + param.Offset) * param.Factor / param.Divison;
                     }
                     else
                     {

@@ -75,7 +75,7 @@ namespace DalneVel.Library.Service.Device
             // ------------------------------------
             //  FIXED-LENGTH READ (nominal approach)
             // ------------------------------------
-            if (expectedResponseLength.HasValue == true)
+            if (expectedResponseLength.HasValue)
             {
                 var response = new byte[expectedResponseLength.Value];
                 int totalRead = 0;
@@ -197,8 +197,7 @@ namespace DalneVel.Library.Service.Device
                                 }
 
                                 // Return just the exact amount for this response
-                                var result = allBytes.Take(totalNeeded).ToArray();
-                                return result;
+                                return allBytes;
                             }
                         }
                         // For command 06 (often 8 bytes: [Addr(1), Func(1), Reg(2), Value(2), CRC1, CRC2])
@@ -211,8 +210,7 @@ namespace DalneVel.Library.Service.Device
                                 throw new CrcValidationException("Packet Error, Please Retry");
                             }
 
-                            var result = allBytes.Take(8).ToArray();
-                            return result;
+                            return allBytes;
                         }
                     }
                 }
@@ -309,7 +307,7 @@ namespace DalneVel.Library.Service.Device
                 Thread.Sleep(150);
             }
 
-            // If we exhaust maxRetries without success, return null
+            // If we exhaust the retries without success, return null
             if (shouldThrowIfNoResponse)
                 throw new System.IO.IOException("No response from device.");
             return null;
@@ -332,8 +330,7 @@ namespace DalneVel.Library.Service.Device
 
         public static string BytesToAscii(byte[] bytes)
         {
-            string hex = System.Text.Encoding.ASCII.GetString(bytes);
-            return hex;
+            return System.Text.Encoding.ASCII.GetString(bytes);
         }
 
         // Implement IDisposable

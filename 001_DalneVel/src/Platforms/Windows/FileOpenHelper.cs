@@ -7,7 +7,7 @@ namespace DalneVel.Platforms.Windows
 {
     public static class FileOpenHelper
     {
-        public static async Task<string?> ShowOpenFileDialogAsync(Microsoft.Maui.Controls.Window mauiWindow, string modelName)
+        public static async Task<string?> ShowOpenFileDialogAsync(Microsoft.Maui.Controls.Window mauiWindow, string fileType)
         {
             await Task.Delay(50);
 
@@ -30,7 +30,7 @@ namespace DalneVel.Platforms.Windows
 
             InitializeWithWindow.Initialize(openPicker, hwnd);
 
-            string extension = "." + modelName; 
+            string extension = "." + fileType; 
             openPicker.FileTypeFilter.Add(extension);
 
             var file = await openPicker.PickSingleFileAsync();

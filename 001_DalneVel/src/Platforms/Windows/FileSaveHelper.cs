@@ -17,7 +17,7 @@ namespace DalneVel.Platforms.Windows
 {
     public static class FileSaveHelper
     {
-        public static async Task<string> ShowSaveFileDialogAsync(Microsoft.Maui.Controls.Window mauiWindow, string modelName)
+        public static async Task<string> ShowSaveFileDialogAsync(Microsoft.Maui.Controls.Window mauiWindow, string fileType)
         {
             // Wait until the handler is attached before obtaining the native window handle.
             while (mauiWindow.Handler == null)
@@ -36,10 +36,10 @@ namespace DalneVel.Platforms.Windows
             var savePicker = new FileSavePicker { SuggestedStartLocation = PickerLocationId.DocumentsLibrary };
             WinRT.Interop.InitializeWithWindow.Initialize(savePicker, hwnd);
 
-            // modelName is used both as the extension and the type label; "pdf" gives ".pdf" and
+            // fileType is used both as the extension and the type label; "pdf" gives ".pdf" and
             // "pdf File".
-            string extension = "." + modelName;
-            savePicker.FileTypeChoices.Add(modelName + " File", new System.Collections.Generic.List<string> { extension });
+            string extension = "." + fileType;
+            savePicker.FileTypeChoices.Add(fileType + " File", new System.Collections.Generic.List<string> { extension });
 
             // Wait for the file picker dialog to complete.
             StorageFile file = await savePicker.PickSaveFileAsync();

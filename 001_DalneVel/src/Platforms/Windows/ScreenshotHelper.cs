@@ -42,8 +42,8 @@ namespace DalneVel.Platforms.Windows
 
             using (var stream = new FileStream(tempFilePath, FileMode.Create))
             {
-                var stream2 = stream.AsRandomAccessStream();
-                var encoder = await BitmapEncoder.CreateAsync(BitmapEncoder.PngEncoderId, stream2);
+                var randomAccessStream = stream.AsRandomAccessStream();
+                var encoder = await BitmapEncoder.CreateAsync(BitmapEncoder.PngEncoderId, randomAccessStream);
                 // Uses the bitmap's pixel size, not the element's layout size, so the image
                 // matches the buffer on high-DPI displays.
                 encoder.SetPixelData(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Premultiplied,

@@ -8,13 +8,13 @@ namespace DalneVel.ViewModels.Base
     public partial class BasePaginationViewModel<T> : ObservableObject
     {
         [ObservableProperty]
-        public partial System.Collections.ObjectModel.ObservableCollection<T> AllRecords { get; set; } = new System.Collections.ObjectModel.ObservableCollection<T>();
+        public partial ObservableCollection<T> AllRecords { get; set; } = new ObservableCollection<T>();
 
         [ObservableProperty]
-        public partial System.Collections.ObjectModel.ObservableCollection<T> SelectedRecords { get; set; } = new System.Collections.ObjectModel.ObservableCollection<T>();
+        public partial ObservableCollection<T> SelectedRecords { get; set; } = new ObservableCollection<T>();
 
         [ObservableProperty]
-        public partial System.Collections.ObjectModel.ObservableCollection<T> FilteredRecords { get; set; } = new System.Collections.ObjectModel.ObservableCollection<T>();
+        public partial ObservableCollection<T> FilteredRecords { get; set; } = new ObservableCollection<T>();
 
         [ObservableProperty]
         public partial int CurrentPage { get; set; } = 1;
@@ -39,7 +39,7 @@ namespace DalneVel.ViewModels.Base
         public partial bool IsNoSelectionVisible { get; set; } = true;
 
         [ObservableProperty]
-        public partial System.Collections.ObjectModel.ObservableCollection<int> RecordCountOptions { get; set; } = new System.Collections.ObjectModel.ObservableCollection<int>();
+        public partial ObservableCollection<int> RecordCountOptions { get; set; } = new ObservableCollection<int>();
 
         partial void OnSelectedRecordNumberChanged(int? value)
         {
@@ -117,7 +117,7 @@ namespace DalneVel.ViewModels.Base
 
             // A new collection is assigned so the property change notifies the view; page 2 of 23
             // shows records 11 to 20.
-            FilteredRecords = new System.Collections.ObjectModel.ObservableCollection<T>(pagedRecords);
+            FilteredRecords = new ObservableCollection<T>(pagedRecords);
             OnPropertyChanged(nameof(FilteredCount));
             OnPropertyChanged(nameof(PaginationButtonStates));
         }

@@ -474,8 +474,7 @@ namespace DalneVel.ViewModels.EventRecordViewModel
 
             // Example: raw 250, Offset 0, Factor 1, Divison 10 gives 25. A zero divisor gives
             // infinity or NaN rather than throwing, because this is double arithmetic.
-            double calc = (rawValue + offset) * factor / divisor;
-            return calc;
+            return (rawValue + offset) * factor / divisor;
         }
         
         /// <summary>

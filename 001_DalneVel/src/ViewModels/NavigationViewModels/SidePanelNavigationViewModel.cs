@@ -76,7 +76,7 @@ public partial class SidePanelNavigationViewModel : ObservableObject
     [ObservableProperty] private bool isEraseSelected;
     [ObservableProperty] private bool isTestTimeTripSelected;
     /// <summary>The trip certificate (TripView); Print makes the "Trip Test Report" from it.</summary>
-    [ObservableProperty] private bool isCalibrationSelected;
+    [ObservableProperty] private bool isTripCertificateSelected;
     [ObservableProperty] private bool isCalibrationCertificateSelected;
 
     public bool IsDeviceConnected =>
@@ -181,7 +181,7 @@ public partial class SidePanelNavigationViewModel : ObservableObject
     {
         IsHomeSelected = IsSettingSelected = IsBOSelected = IsBISelected = IsMeteringSelected = false;
         IsEventSelected = IsFaultSelected = IsEraseSelected = IsTestTimeTripSelected = false;
-        IsCalibrationSelected = IsCalibrationCertificateSelected = false;
+        IsTripCertificateSelected = IsCalibrationCertificateSelected = false;
         if (SelectedNode != null)
             SelectedNode.IsNodeSelected = false;
         SelectedNode = null;
@@ -250,7 +250,7 @@ public partial class SidePanelNavigationViewModel : ObservableObject
     private void LoadTripCertificate()
     {
         Show<TripView>();
-        IsCalibrationSelected = true;
+        IsTripCertificateSelected = true;
     }
 
     [RelayCommand]

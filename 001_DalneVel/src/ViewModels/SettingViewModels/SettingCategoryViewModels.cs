@@ -136,8 +136,7 @@ namespace DalneVel.ViewModels.SettingViewModels
         {
             get
             {
-                var iconName = IsExpanded == false ? "arrow_down.png" : "arrow_up.png";
-                return iconName;
+                return IsExpanded == false ? "arrow_down.png" : "arrow_up.png";
             }
         }
 

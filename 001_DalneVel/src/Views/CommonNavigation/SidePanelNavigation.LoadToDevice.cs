@@ -45,13 +45,13 @@ public partial class SidePanelNavigation : ContentPage
         var isDirty = false;
         if (vm.IsBOSelected)
         {
-            var Nodevm = MauiProgram.ServiceProvider.GetRequiredService<MatrixViewModel>();
-            isDirty = Nodevm.HasPendingChanges();
+            var matrixViewModel = MauiProgram.ServiceProvider.GetRequiredService<MatrixViewModel>();
+            isDirty = matrixViewModel.HasPendingChanges();
         }
         else if (vm.IsBISelected)
         {
-            var Nodevm = MauiProgram.ServiceProvider.GetRequiredService<BIMatrixViewModel>();
-            isDirty = Nodevm.HasPendingChanges();
+            var matrixViewModel = MauiProgram.ServiceProvider.GetRequiredService<BIMatrixViewModel>();
+            isDirty = matrixViewModel.HasPendingChanges();
         }
         else if (vm.SelectedNode != null)
         {
@@ -85,16 +85,16 @@ public partial class SidePanelNavigation : ContentPage
                 if (vm.IsBOSelected)
                 {
                     // get vm n call node method
-                    var Matrixvm = MauiProgram.ServiceProvider.GetRequiredService<MatrixViewModel>();
+                    var matrixViewModel = MauiProgram.ServiceProvider.GetRequiredService<MatrixViewModel>();
                     // The save runs off the UI thread so the loader stays responsive, and the
                     // await brings the result back to this handler.
-                    settingSaveResponse = await Task.Run(() => Matrixvm.SaveMatrixToDeviceAsync(progress));
+                    settingSaveResponse = await Task.Run(() => matrixViewModel.SaveMatrixToDeviceAsync(progress));
 
                 }
                 else if (vm.IsBISelected)
                 {
-                    var Matrixvm = MauiProgram.ServiceProvider.GetRequiredService<BIMatrixViewModel>();
-                    settingSaveResponse = await Task.Run(() => Matrixvm.SaveBIMatrixToDeviceAsync(progress));
+                    var matrixViewModel = MauiProgram.ServiceProvider.GetRequiredService<BIMatrixViewModel>();
+                    settingSaveResponse = await Task.Run(() => matrixViewModel.SaveBIMatrixToDeviceAsync(progress));
                 }
                 else if (vm.SelectedNode != null)
                 {

@@ -169,7 +169,7 @@ public partial class SidePanelNavigation : ContentPage
         {
             // Only the first matching selection flag is printed, so the order of these checks
             // decides which report wins if several are set.
-            if (vm.IsCalibrationSelected)
+            if (vm.IsTripCertificateSelected)
             {
                 var tripCertificateVM = MauiProgram.ServiceProvider.GetRequiredService<ViewModels.TripCertificateViewModel.TripCertificateViewModels>();
                 await PdfExportExtension.ExportToPdf(tripCertificateVM.TripGroups, "Trip Test Report");

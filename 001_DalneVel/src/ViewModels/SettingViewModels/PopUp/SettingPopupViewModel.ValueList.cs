@@ -53,7 +53,7 @@ namespace DalneVel.ViewModels.SettingViewModels.PopUp
             }
             else
             {
-                for (int raw = (int)parameter.MinValue; raw <= parameter.MaxValue; raw++)
+                for (int raw = parameter.MinValue; raw <= parameter.MaxValue; raw++)
                 {
                     if (parameter.IsExit == 1 && raw == parameter.MaxValue)
                         _allValues.Add("Off");
