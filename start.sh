@@ -5,9 +5,9 @@
 #   start.sh [relay options]   e.g. --company ABC, --model DVM-5000-MOTOR0 (stubs/relay/start.sh)
 set -euo pipefail
 cd "$(dirname "$0")"
-dotnet build 001_DalneVel/DalneVel.csproj -nologo -v q
+dotnet build DalneVel/DalneVel.csproj -nologo -v q
 bash stubs/relay/start.sh --stop
 tty=$(bash stubs/relay/start.sh --background "$@")
 bash stubs/azurite/start.sh >/dev/null
 export PATH="$PWD/stubs/WindowsAppSdk:$PATH"
-unshare -m sh -c 'mount -t tmpfs none /sys/class && mount --bind "$1" /dev/ttyS0 && exec dotnet 001_DalneVel/bin/Debug/net10.0/DalneVel.dll' sh "$(readlink -f "$tty")"
+unshare -m sh -c 'mount -t tmpfs none /sys/class && mount --bind "$1" /dev/ttyS0 && exec dotnet DalneVel/bin/Debug/net10.0/DalneVel.dll' sh "$(readlink -f "$tty")"

@@ -16,7 +16,7 @@ const containerName = 'dalnevel';
 // Files to upload: everything in seed/ (extra model, image, installers) and the app's shipped model
 // files (not the device list db.xml).
 const seedDir = path.join(__dirname, 'seed');
-const pdbDir = path.join(__dirname, '..', '..', '001_DalneVel', 'src', 'Resources', 'Pdb');
+const pdbDir = path.join(__dirname, '..', '..', 'DalneVel', 'src', 'Resources', 'Pdb');
 
 function filesIn(dir, filter) {
   if (!fs.existsSync(dir)) return [];
