@@ -13,7 +13,10 @@ PORT=10000
 
 if [ "$1" = "--stop" ]; then
   if [ -f "$PIDFILE" ]; then
-    kill "$(cat "$PIDFILE")" 2>/dev/null || true
+    PID=$(cat "$PIDFILE")
+    kill "$PID" 2>/dev/null || true
+    # wait until it has exited and let go of the port, so that a start right after finds it closed
+    for _ in $(seq 1 50); do kill -0 "$PID" 2>/dev/null || break; sleep 0.2; done
     rm -f "$PIDFILE"
   fi
   exit 0
@@ -32,7 +35,7 @@ if [ -f "$PIDFILE" ] && kill -0 "$(cat "$PIDFILE")" 2>/dev/null; then
 else
   node_modules/.bin/azurite-blob "${ARGS[@]}" --silent > data/azurite.log 2>&1 &
   echo $! > "$PIDFILE"
-  for _ in $(seq 1 50); do
+  for _ in $(seq 1 150); do
     (exec 3<>/dev/tcp/127.0.0.1/$PORT) 2>/dev/null && break
     sleep 0.2
   done
